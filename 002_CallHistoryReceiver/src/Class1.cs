@@ -1,0 +1,11 @@
+#pragma warning disable 11001
+
+namespace CallHistoryReceiver
+{
+	/// <summary>
+	/// Delegate factory for building a call flow parser from a database connection string.
+	/// </summary>
+	public delegate ICallFlowParser CFPFactory(string db_conx_str);
+}
+
+#pragma warning restore 11001

@@ -1,0 +1,17 @@
+using GenericUtils;
+
+namespace CallHistoryReceiver
+{
+  /// <summary>
+  /// Ordered from most to least severe, so Critical has the lowest value.
+  /// </summary>
+  public enum LogSeverity
+  {
+    Critical,
+    Error,
+    Warning,
+    Info,
+    Trace,
+    Debug
+  };
+}
