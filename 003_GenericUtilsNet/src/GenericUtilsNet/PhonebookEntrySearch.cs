@@ -56,6 +56,7 @@ namespace GenericUtilsNet
                 }
 
                 // Subscribed only after both maps are filled.
+                PhoneSystem.Root.Inserted += Root_Updated;
                 PhoneSystem.Root.Updated += Root_Updated;
                 PhoneSystem.Root.Deleted += Root_Deleted;
             }
@@ -70,6 +71,7 @@ namespace GenericUtilsNet
                 return;
             }
           
+            PhoneSystem.Root.Inserted -= Root_Updated;
             PhoneSystem.Root.Updated -= Root_Updated;
             PhoneSystem.Root.Deleted -= Root_Deleted;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Xml.Linq;
-using SOLLAVEX.Configuration;
+using TCX.Configuration;
 
 // This [Obsolete] attribute makes the compiler raise an error while
 // trying to compile code that uses this class,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 
-using SOLLAVEX.Configuration;
+using TCX.Configuration;
 
 
 

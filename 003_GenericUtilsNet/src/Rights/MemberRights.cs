@@ -1,7 +1,7 @@
 using System;
 using System.Xml.Linq;
 
-using SOLLAVEX.Configuration;
+using TCX.Configuration;
 
 
 // This [Obsolete] attribute makes the compiler raise an error while
