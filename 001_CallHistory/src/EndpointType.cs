@@ -7,6 +7,9 @@ namespace CallHistory
     /// </summary>
     public enum EndpointType
     {
+        NotSet = -1
+            // No endpoint type reported
+        ,
         /// <summary>
         /// Every member has an explicit number, so reordering members keeps their values, but
         /// changing a number changes what a reported value means.

@@ -1,4 +1,4 @@
-using GenericUtils;
+using GenericUtilsNet;
 using System;
 using System.Collections.Generic;
 
@@ -54,7 +54,8 @@ namespace CallHistoryReceiver
   /// </summary>
   public enum FailCode
   {
-    Ok,
+    NotSet = -1,
+    Ok = 0,
     ServiceCallOk,
     CallerNotFound,
     CallerDisabled,

@@ -37,15 +37,6 @@ namespace CallHistoryReceiver
         }
     }
 
-    interface ICHEvent
-    {
-        CHEventState.state StateEvent { get; }
-
-        DateTime Timestamp { get; }
-
-        string CallHistId { get; }
-    }
-
 
     class CHEvent : ICHEvent
     {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 
-using GenericUtils;
+using GenericUtilsNet;
 
 
 namespace CallHistoryReceiver

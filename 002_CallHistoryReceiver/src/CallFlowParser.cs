@@ -341,7 +341,7 @@ namespace CallHistoryReceiver
                         }
                     }
                 }
-                else if ( party._info.DNType == EndpointType.DN )
+                else if ( party._info.DNType == EndpointType.Extension )
                 {
                     using ( DN dn = _PhSys.GetDNByNumber( party._info.DN ) )
                     {

@@ -177,7 +177,7 @@ namespace CallHistoryReceiver
             var psrc = _participantFactory.GetParticipant();
 
             psrc._info.DN = _from_no;
-            psrc._info.DNType = global::CallHistory.EndpointType.Unknown;
+            psrc._info.DNType = global::CallHistory.EndpointType.Invalid;
             psrc._info.CallerNumber = _callerid;
             if (!string.IsNullOrEmpty(_caller_display_name))
                 psrc._info.DisplayName = _caller_display_name;
@@ -196,7 +196,7 @@ namespace CallHistoryReceiver
             var pdst = _participantFactory.GetParticipant();
 
             pdst._info.DN = _to_no;
-            pdst._info.DNType = global::CallHistory.EndpointType.Unknown;
+            pdst._info.DNType = global::CallHistory.EndpointType.Invalid;
             FindDNType(pdst);
             pdst._info.CallerNumber = _dialednumber;
             pdst._is_inbound = false;
@@ -211,18 +211,18 @@ namespace CallHistoryReceiver
                 if (_is_fromoutside)
                 {
                     psrc._info.DN = _line_no;
-                    psrc._info.DNType = global::CallHistory.EndpointType.ExtLine;
+                    psrc._info.DNType = global::CallHistory.EndpointType.Line;
                 }
                 else
                 {
                     pdst._info.DN = _line_no;
-                    pdst._info.DNType = global::CallHistory.EndpointType.ExtLine;
+                    pdst._info.DNType = global::CallHistory.EndpointType.Line;
                 }
             }
 
             // Billing is attached to the outbound party only when that party is an external line
             // and the total cost is nonzero.
-            if (_billcost != 0 && pdst._info.DNType == global::CallHistory.EndpointType.ExtLine)  // don't convert CallTariff if not ExtLine
+            if (_billcost != 0 && pdst._info.DNType == global::CallHistory.EndpointType.Line)  // don't convert CallTariff if not ExtLine
                 pdst._billing = new BillingInfo(_billprefix, _billratename, decimal.ToDouble(_billrate));
             #endregion
 
@@ -277,11 +277,11 @@ namespace CallHistoryReceiver
             // When there are detail rows and the destination is not an external line, the fallback
             // segment's destination is rebuilt from the first detail row. This lets group types
             // such as queues or ring groups show up.
-            if (cds.Count > 0 && pdst._info.DNType != global::CallHistory.EndpointType.ExtLine)
+            if (cds.Count > 0 && pdst._info.DNType != global::CallHistory.EndpointType.Line)
             {
                 // we need Group in calldetails to define if we work with HotDesking
                 var pdst1 = _participantFactory.GetParticipant();
-                pdst1._info.DNType = global::CallHistory.EndpointType.Unknown;
+                pdst1._info.DNType = global::CallHistory.EndpointType.Invalid;
                 FillPartyFromCD(pdst1, cds[0]);
                 cs._part_dst = pdst1;
             }
@@ -358,7 +358,7 @@ namespace CallHistoryReceiver
                             // Convert to RMG typical presentation
                             dcs._part_act = _participantFactory.GetParticipant();
                             dcs._part_act._info.DN = dcs._part_dst._info.DN;
-                            dcs._part_act._info.DNType = global::CallHistory.EndpointType.Voicemail;
+                            dcs._part_act._info.DNType = global::CallHistory.EndpointType.VMail;
                             dcs._part_act._start_at = dcs._ended_at;
                             // When there is no answer time, the start time is used instead, which
                             // gives a zero-length ringing tail.
@@ -434,7 +434,7 @@ namespace CallHistoryReceiver
                                 if (dcs._part_dst == null)
                                 {
                                     dcs._part_dst = _participantFactory.GetParticipant();
-                                    dcs._part_dst._info.DNType = global::CallHistory.EndpointType.Unknown;
+                                    dcs._part_dst._info.DNType = global::CallHistory.EndpointType.Invalid;
                                     dcs._part_dst._is_inbound = false;
                                     dcs._part_dst._info.DN = cd._dn;
                                 }
@@ -459,14 +459,14 @@ namespace CallHistoryReceiver
                             else
                             {
                                 cs1._part_dst = _participantFactory.GetParticipant();
-                                cs1._part_dst._info.DNType = global::CallHistory.EndpointType.Unknown;
+                                cs1._part_dst._info.DNType = global::CallHistory.EndpointType.Invalid;
                                 FillPartyFromCD(cs1._part_dst as Participant, cd);
                             }
                         }
                         continue;
                     }
                     var pto = _participantFactory.GetParticipant();
-                    pto._info.DNType = global::CallHistory.EndpointType.Unknown;
+                    pto._info.DNType = global::CallHistory.EndpointType.Invalid;
                     FillPartyFromCD(pto, cd);
                     var pfrom = scs._part_src as Participant;
                     if (scs._type == CallSegment.Type.Talking)
@@ -555,7 +555,7 @@ namespace CallHistoryReceiver
 
                 // failed branch calls
                 // do not create other branches for ringgrp other than last
-                if (scs != null && !isLast && scs._part_dst._info.DNType == global::CallHistory.EndpointType.RingGroup)
+                if (scs != null && !isLast && scs._part_dst._info.DNType == global::CallHistory.EndpointType.GroupRA)
                     continue;
                 var act = CallSegment.Action.NotAvailable;
                 switch (cd._status)
@@ -579,7 +579,7 @@ namespace CallHistoryReceiver
                     break;
                 }
                 var pd = _participantFactory.GetParticipant();
-                pd._info.DNType = global::CallHistory.EndpointType.Unknown;
+                pd._info.DNType = global::CallHistory.EndpointType.Invalid;
                 FillPartyFromCD(pd, cd);
                 // failed calls to unknown destinations should not appear in routing, so we just skip it
                 if (string.IsNullOrEmpty(pd._info.CallerNumber) && string.IsNullOrEmpty(pd._info.DisplayName))
@@ -644,7 +644,7 @@ namespace CallHistoryReceiver
                         {
                             if (s._act == CallSegment.Action.NoAnswerTimeout) // action has not been specified yet
                             {
-                                if (s._part_dst._info.DNType == global::CallHistory.EndpointType.RingGroup) // notavail
+                                if (s._part_dst._info.DNType == global::CallHistory.EndpointType.GroupRA) // notavail
                                     s._act = CallSegment.Action.NotAvailable;
                                 else
                                 {
@@ -703,7 +703,7 @@ namespace CallHistoryReceiver
                 s.SegmOrder = ++maxsegmord;
                 // A zero tick value means the time was never set. Any such segment, or one with a
                 // missing party, aborts the whole call before anything is written.
-                if (s._part_src == null || s._part_dst == null || s._type == CallSegment.Type.Error || s._started_at.Ticks == 0 || s._ended_at.Ticks == 0)
+                if (s._part_src == null || s._part_dst == null || s._type == CallSegment.Type.Zero || s._started_at.Ticks == 0 || s._ended_at.Ticks == 0)
                 {
                     _conv.Error ("Invalid segment produced: idcallhistory3={0}: ord={1} src={2} dst={3} [{4}..{5}] type={6} act={7}",
                         _idch, s.SegmOrder, s._part_src == null ? "<null>" : s._part_src.ToString(), s._part_dst == null ? "<null>" : s._part_dst.ToString(),
@@ -746,10 +746,10 @@ namespace CallHistoryReceiver
                         // destination is an extension, external line, fax, paging or gate.
                         if (!prm._is_answered && prm._talk_dur.Value.Ticks > 0 && (
                                 s._part_dst._info.DNType == global::CallHistory.EndpointType.Extension ||
-                                s._part_dst._info.DNType == global::CallHistory.EndpointType.ExtLine ||
+                                s._part_dst._info.DNType == global::CallHistory.EndpointType.Line ||
                                 s._part_dst._info.DNType == global::CallHistory.EndpointType.Fax ||
-                                s._part_dst._info.DNType == global::CallHistory.EndpointType.Paging ||
-                                s._part_dst._info.DNType == global::CallHistory.EndpointType.Gate)
+                                s._part_dst._info.DNType == global::CallHistory.EndpointType.PagingGroup ||
+                                s._part_dst._info.DNType == global::CallHistory.EndpointType.DirSip)
                            )
                             prm._is_answered = true;
                     }
@@ -759,14 +759,14 @@ namespace CallHistoryReceiver
                     var dt = s._ended_at - s._started_at;
                     if (dt.Ticks > 0)
                         prm._talk_dur += dt;
-                    if (s._part_dst._info.DNType == global::CallHistory.EndpointType.Queue)
-                        prm._wait_dur += prm._talk_dur;
+                    if (dt.Ticks > 0 && s._part_dst._info.DNType == global::CallHistory.EndpointType.Queue)
+                        prm._wait_dur += dt;
                     if (!prm._is_answered && prm._talk_dur.Value.Ticks > 0 && (
                             s._part_dst._info.DNType == global::CallHistory.EndpointType.Extension ||
-                            s._part_dst._info.DNType == global::CallHistory.EndpointType.ExtLine ||
+                            s._part_dst._info.DNType == global::CallHistory.EndpointType.Line ||
                             s._part_dst._info.DNType == global::CallHistory.EndpointType.Fax ||
-                            s._part_dst._info.DNType == global::CallHistory.EndpointType.Paging ||
-                            s._part_dst._info.DNType == global::CallHistory.EndpointType.Gate)
+                            s._part_dst._info.DNType == global::CallHistory.EndpointType.PagingGroup ||
+                            s._part_dst._info.DNType == global::CallHistory.EndpointType.DirSip)
                        )
                         prm._is_answered = true;
                 }
@@ -830,18 +830,18 @@ namespace CallHistoryReceiver
             switch (cd._spec_type)
             {
             case 1: // Voicemail
-                p._info.DNType = global::CallHistory.EndpointType.Voicemail;
+                p._info.DNType = global::CallHistory.EndpointType.VMail;
                 break;
             case 2:
                 p._info.DNType = global::CallHistory.EndpointType.Queue;
                 break;
             case 5:
-                p._info.DNType = global::CallHistory.EndpointType.RingGroup;
+                p._info.DNType = global::CallHistory.EndpointType.GroupRA;
                 break;
             }
             // A nonzero rate marks the party as external and attaches billing.
             if (cd._bill_rate != 0)
-                p._info.DNType = global::CallHistory.EndpointType.ExtLine;
+                p._info.DNType = global::CallHistory.EndpointType.Line;
             FindDNType (p);
             if (string.IsNullOrEmpty (p._info.CallerNumber))
                 p._info.CallerNumber = cd._number;
@@ -867,17 +867,17 @@ namespace CallHistoryReceiver
                 {
                     // An unknown number shorter than 6 digits is taken to be an extension, and any
                     // longer one an external line.
-                    if (p._info.DNType == global::CallHistory.EndpointType.Unknown)
+                    if (p._info.DNType == global::CallHistory.EndpointType.Invalid)
                         if (p._info.DN.Length < 6)
                             p._info.DNType = global::CallHistory.EndpointType.Extension;
                         else
-                            p._info.DNType = global::CallHistory.EndpointType.ExtLine;
+                            p._info.DNType = global::CallHistory.EndpointType.Line;
                     return;
                 }
                 var e = dn as Extension;
                 if (e != null)
                 {
-                    if (p._info.DNType == global::CallHistory.EndpointType.Unknown)
+                    if (p._info.DNType == global::CallHistory.EndpointType.Invalid)
                         p._info.DNType = global::CallHistory.EndpointType.Extension;
                     if (p._info.DNType == global::CallHistory.EndpointType.Extension)
                         p._info.DisplayName = e.FirstName + " " + e.LastName;
@@ -886,17 +886,17 @@ namespace CallHistoryReceiver
                 // ExternalLine
                 if (dn is ExternalLine)
                 {
-                    if (p._info.DNType == global::CallHistory.EndpointType.Unknown)
-                        p._info.DNType = global::CallHistory.EndpointType.ExtLine;
+                    if (p._info.DNType == global::CallHistory.EndpointType.Invalid)
+                        p._info.DNType = global::CallHistory.EndpointType.Line;
                     return;
                 }
                 // IVR
                 var l = dn as IVR;
                 if (l != null)
                 {
-                    if (p._info.DNType == global::CallHistory.EndpointType.Unknown)
-                        p._info.DNType = global::CallHistory.EndpointType.IVR;
-                    if (p._info.DNType == global::CallHistory.EndpointType.IVR)
+                    if (p._info.DNType == global::CallHistory.EndpointType.Invalid)
+                        p._info.DNType = global::CallHistory.EndpointType.Ivr;
+                    if (p._info.DNType == global::CallHistory.EndpointType.Ivr)
                         p._info.DisplayName = l.Name;
                     return;
                 }
@@ -904,7 +904,7 @@ namespace CallHistoryReceiver
                 var q = dn as Queue;
                 if (q != null)
                 {
-                    if (p._info.DNType == global::CallHistory.EndpointType.Unknown)
+                    if (p._info.DNType == global::CallHistory.EndpointType.Invalid)
                         p._info.DNType = global::CallHistory.EndpointType.Queue;
                     if (p._info.DNType == global::CallHistory.EndpointType.Queue)
                         p._info.DisplayName = q.Name;
@@ -916,19 +916,19 @@ namespace CallHistoryReceiver
                 {
                     // For a ring group, the caller number is replaced by the group name. The type
                     // then follows the ring strategy.
-                    if (p._info.DNType == global::CallHistory.EndpointType.Unknown || p._info.DNType == global::CallHistory.EndpointType.RingGroup)
+                    if (p._info.DNType == global::CallHistory.EndpointType.Invalid || p._info.DNType == global::CallHistory.EndpointType.GroupRA)
                     {
                         p._info.CallerNumber = r.Name;
                         switch (r.RingStrategy)
                         {
                         case StrategyType.Hunt:
-                            p._info.DNType = global::CallHistory.EndpointType.HuntGroup;
+                            p._info.DNType = global::CallHistory.EndpointType.GroupH;
                             break;
                         case StrategyType.RingAll:
-                            p._info.DNType = global::CallHistory.EndpointType.RingGroup;
+                            p._info.DNType = global::CallHistory.EndpointType.GroupRA;
                             break;
                         case StrategyType.Paging:
-                            p._info.DNType = global::CallHistory.EndpointType.Paging;
+                            p._info.DNType = global::CallHistory.EndpointType.PagingGroup;
                             break;
                         }
                     }
@@ -938,7 +938,7 @@ namespace CallHistoryReceiver
                 var f = dn as FaxExtension;
                 if (f != null)
                 {
-                    if (p._info.DNType == global::CallHistory.EndpointType.Unknown)
+                    if (p._info.DNType == global::CallHistory.EndpointType.Invalid)
                         p._info.DNType = global::CallHistory.EndpointType.Fax;
                     if (p._info.DNType == global::CallHistory.EndpointType.Fax)
                         p._info.DisplayName = "Fax(" + p._info.DN + ")";
@@ -948,9 +948,9 @@ namespace CallHistoryReceiver
                 var c = dn as ConferencePlaceExtension;
                 if (c != null)
                 {
-                    if (p._info.DNType == global::CallHistory.EndpointType.Unknown)
-                        p._info.DNType = global::CallHistory.EndpointType.Conference;
-                    if (p._info.DNType == global::CallHistory.EndpointType.Conference)
+                    if (p._info.DNType == global::CallHistory.EndpointType.Invalid)
+                        p._info.DNType = global::CallHistory.EndpointType.ConfPlace;
+                    if (p._info.DNType == global::CallHistory.EndpointType.ConfPlace)
                         p._info.DisplayName = "Conference(" + p._info.DN + ")";
                     return;
                 }
@@ -958,19 +958,19 @@ namespace CallHistoryReceiver
                 var mm = dn as SpecialMenu;
                 if (mm != null)
                 {
-                    p._info.DNType = global::CallHistory.EndpointType.Voicemail;
+                    p._info.DNType = global::CallHistory.EndpointType.VMail;
                     return;
                 }
                 // parkextension
                 var px = dn as ParkExtension;
                 if (px != null)
                 {
-                    p._info.DNType = global::CallHistory.EndpointType.ParkExtension;
+                    p._info.DNType = global::CallHistory.EndpointType.ParkOrb;
                     p._info.DisplayName = "ParkExt." + p._info.DN;
                     return;
                 }
 
-                p._info.DNType = global::CallHistory.EndpointType.Other;
+                p._info.DNType = global::CallHistory.EndpointType.Invalid;
             }
         }
     }

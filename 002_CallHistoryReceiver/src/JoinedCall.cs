@@ -249,9 +249,9 @@ namespace CallHistoryReceiver
         else if (cs._type == CallSegment.Type.Talking)
         {
           prm._talk_dur += cs._ended_at - cs._started_at;
-          // The running talk total is added here rather than this segment's own duration.
+          // A queue talk adds its own duration to the wait time.
           if (cs._part_dst._info.DNType == EndpointType.Queue)
-            prm._wait_dur += prm._talk_dur;
+            prm._wait_dur += cs._ended_at - cs._started_at;
         }
       }
       //*** add participants from _parts which doesn't participate in any of the segments 

@@ -1,4 +1,4 @@
-using GenericUtils;
+using GenericUtilsNet;
 
 namespace CallHistoryReceiver
 {

@@ -74,7 +74,7 @@ namespace CallHistoryReceiver
 		internal MyPhoneHistory(RoutingPoint rp, // Incoming, Outgoing & Missed
 			bool? incoming) : base("myphone_callhistory_v14", "idmpch14")
 		{
-			PartyDNType = Via_DNType = Divert_DNType = DNType.NotApplicable;
+			PartyDNType = Via_DNType = Divert_DNType = DNType.None;
 
 			StartTime = rp._start_at;
 
@@ -111,7 +111,7 @@ namespace CallHistoryReceiver
 
 			// Via and divert columns are written only when their DN type was set, since the
 			// constructor starts them at NotApplicable.
-			if (Via_DNType != DNType.NotApplicable)
+			if (Via_DNType != DNType.None)
 			{
 				Params["via_role"] = DBValue.From((long)Via_Role);
 				Params["via_dn"] = DBValue.From(Via_DN, 255);
@@ -129,7 +129,7 @@ namespace CallHistoryReceiver
 			Params["end_status"] = DBValue.From((long)End_Status);
 			Params["end_status_hint"] = DBValue.From((long)EndStatusHint);
 
-			if (Divert_DNType != DNType.NotApplicable)
+			if (Divert_DNType != DNType.None)
 			{
 				Params["divert_dn"] = DBValue.From(Divert_DN, 255);
 				Params["divert_dntype"] = DBValue.From((long)Divert_DNType);
@@ -168,14 +168,14 @@ namespace CallHistoryReceiver
 			var my_parties = new Dictionary<string, MPParty>();
 			// Analyzes a journey through the chain of call segments
 			// => Result will be the Callhistory-Data of the myPhone Client
-			// Creates entries only for DNs being of type "EndpointType.User"
+			// Creates entries only for DNs being of type "EndpointType.Extension"
 			bool is_ring_grp = false;
 			// These flags stay set for every later segment, so users reached after a ring group or
 			// queue are marked as such.
 			bool is_queue = false;
 			foreach (var segm in call_segments)
 			{
-				if (segm._part_src != null && segm._part_src._info.DNType == EndpointType.User)
+				if (segm._part_src != null && segm._part_src._info.DNType == EndpointType.Extension)
 				{
 					if (!my_parties.TryGetValue(segm._part_src._info.DN, out var mpp))
 					{
@@ -191,7 +191,7 @@ namespace CallHistoryReceiver
 						// Once the opponent is a routing point, a later talking segment to an
 						// external party replaces it, so the entry shows the external number and
 						// not the routing point.
-						if (mpp._opponent._info.DNType == EndpointType.RoutePoint && segm._part_dst._info.DNType == EndpointType.External && segm._type == CallSegment.Type.Talking)
+						if (mpp._opponent._info.DNType == EndpointType.LineSet && segm._part_dst._info.DNType == EndpointType.Line && segm._type == CallSegment.Type.Talking)
 							mpp.SetOpponent(segm, segm._part_dst);
 						// A non-ringing segment towards a different party closes the current entry
 						// and starts a new one for the same owner. An entry whose EndTime was
@@ -217,7 +217,7 @@ namespace CallHistoryReceiver
 				}
 				// _part_dst is dereferenced here without a null check, so every segment must carry
 				// a destination.
-				if (segm._part_dst._info.DNType == EndpointType.RingGroup || segm._part_dst._info.DNType == EndpointType.RingAllGroup)
+				if (segm._part_dst._info.DNType == EndpointType.GroupRA || segm._part_dst._info.DNType == EndpointType.GroupRA)
 				{
 					is_ring_grp = true;
 					// A ring group segment that was neither connected nor picked up gives every
@@ -229,7 +229,7 @@ namespace CallHistoryReceiver
 						while ((rp_next = jc.GetRoutingPoint(rp_last._routed_to)) != null)
 						{
 							rp_last = rp_next;
-							if (rp_next._info.DNType == EndpointType.User)
+							if (rp_next._info.DNType == EndpointType.Extension)
 							{
 								var mpp = new MPParty(rp_next, true);
 								mpp.SetOpponent(segm, segm._part_src);
@@ -251,7 +251,7 @@ namespace CallHistoryReceiver
 				{
 					is_queue = true;
 				}
-				else if (segm._part_dst != null && segm._part_dst._info.DNType == EndpointType.User)
+				else if (segm._part_dst != null && segm._part_dst._info.DNType == EndpointType.Extension)
 				{
 					// Segments coming from a queue are skipped, so queue agents get no entry from
 					// the queue leg itself.
@@ -342,12 +342,12 @@ namespace CallHistoryReceiver
 			var my_parties = new Dictionary<string, MyPhoneHistory>();
 			// Analyzes a journey through the chain of call segments
 			// => Result will be the Callhistory-Data of the myPhone Client
-			// Creates entries only for DNs being of type "EndpointType.User"
+			// Creates entries only for DNs being of type "EndpointType.Extension"
 			var via_map = new Dictionary<string, ViaParty>();
 			foreach (CallSegment segm in call_segments)
 			{
 				MyPhoneHistory mph = null;
-				if (segm._part_src != null && segm._part_src._info.DNType == EndpointType.User)
+				if (segm._part_src != null && segm._part_src._info.DNType == EndpointType.Extension)
 				{
 					if (!my_parties.TryGetValue(segm._part_src._info.DN, out mph))
 					{
@@ -361,7 +361,7 @@ namespace CallHistoryReceiver
 						mph.SetParty(segm._part_dst);
 						if (segm._part_src is Participant src_participant)
 							mph.DialledNumber = src_participant.origin_dial;
-						if (segm._act >= CallSegment.Action.UserAction)
+						if (segm._act >= CallSegment.Action.Failed)
 						{
 							mph.EndTime = segm._ended_at;
 							mph.End_Status = EndStatus.Rejected;
@@ -371,7 +371,7 @@ namespace CallHistoryReceiver
 					}
 					else if (segm._type == CallSegment.Type.Talking)
 					{
-						if (mph.PartyDNType == DNType.NotApplicable)
+						if (mph.PartyDNType == DNType.None)
 							mph.SetParty(segm._part_dst);
 						mph.EstablishedTime = segm._started_at;
 						mph.EndTime = segm._ended_at;
@@ -397,7 +397,7 @@ namespace CallHistoryReceiver
 					}
 				}
 
-				if (segm._part_dst != null && segm._part_dst._info.DNType == EndpointType.User)
+				if (segm._part_dst != null && segm._part_dst._info.DNType == EndpointType.Extension)
 				{
 					// A user leg that comes from a queue skips the rest of this segment, including
 					// the via handling below.
@@ -435,7 +435,7 @@ namespace CallHistoryReceiver
 							mph.EndStatusHint = (segm._act == CallSegment.Action.Cancelled) ? EndStatHint.Terminated : EndStatHint.AnsweredElsewhere;
 							mph.IsFinished = true;
 						}
-						else if (segm._act >= CallSegment.Action.CallRedirections && segm._act < CallSegment.Action.UserAction)
+						else if (segm._act >= CallSegment.Action.Forwarded && segm._act < CallSegment.Action.Failed)
 						{
 							mph.callType = CallType.Missed;
 							mph.SetParty(segm._part_src);
@@ -466,7 +466,7 @@ namespace CallHistoryReceiver
 									break;
 							}
 						}
-						else if (segm._act >= CallSegment.Action.UserAction)
+						else if (segm._act >= CallSegment.Action.Failed)
 						{
 							mph.callType = CallType.Missed;
 							mph.SetParty(segm._part_src);
@@ -552,7 +552,7 @@ namespace CallHistoryReceiver
 					var segm_id = $@"{segm.SegmId}#{(segm.SegmOrder + 1)}";
 					if (segm._type == CallSegment.Type.Ringing)
 					{
-						if (segm._act >= CallSegment.Action.CallRedirections && segm._act < CallSegment.Action.UserAction)
+						if (segm._act >= CallSegment.Action.Forwarded && segm._act < CallSegment.Action.Failed)
 						{
 							// Save the Via_Party so mph entry will be finished ones the next segment deals its opponent
 							var via_rp = new ViaParty(segm._part_dst);
@@ -598,7 +598,7 @@ namespace CallHistoryReceiver
 					s += (dt.ToString("HH:mm:ss") + "..");
 				}
 				s += m.EndTime.ToString("HH:mm:ss");
-				if (m.Via_DNType != DNType.NotApplicable)
+				if (m.Via_DNType != DNType.None)
 				{
 					s += String.Format(" Via {0}.{1} ({2}/{3}) {4}", m.Via_DNType.ToString(), m.Via_DN, m.Via_DNName, m.Via_CallerId, m.Via_Role.ToString());
 				}
@@ -670,7 +670,7 @@ namespace CallHistoryReceiver
 				_mph.PartyDNType = EndpointTypeToDNTypeConverter.Convert(_opponent._info.DNType);
 				var bExternal = false;
 				// Überprüft, ob der PartyDN eine PhoneSystem.ExternalLine mit GatewayType.PSTN oder GatewayType.BRI ist.
-				if (_mph.PartyDNType == DNType.Administrable)
+				if (_mph.PartyDNType == DNType.ExternalLine)
 				{
 					var gw_type = (TCX.Configuration.PhoneSystem.Root.GetDNByNumber(_opponent._info.DN) as TCX.Configuration.ExternalLine)?.Gateway.Type;
 					bExternal = gw_type == TCX.Configuration.GatewayType.PSTN || gw_type == TCX.Configuration.GatewayType.PSTN_Fax || gw_type == TCX.Configuration.GatewayType.BRI;

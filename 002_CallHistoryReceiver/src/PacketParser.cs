@@ -66,7 +66,7 @@ namespace CallHistoryReceiver
                         evt.Party.DN = ReadString(buffer, ref pos);
                         break;
                     case "ep.dn.type":
-                        evt.Party.DNType = (CallHistory.EndpointType)ReadInt(buffer, ref pos);
+                        evt.Party.DNType = (global::CallHistory.EndpointType)ReadInt(buffer, ref pos);
                         break;
                     case "ep.dn.name":
                         evt.Party.DisplayName = ReadString(buffer, ref pos);

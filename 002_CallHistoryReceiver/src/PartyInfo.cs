@@ -11,7 +11,7 @@ namespace CallHistoryReceiver
         private static CallClassesInfo _callTypes;
         public ePartyType PartyType;
         public string UID = "";
-        public CallHistory.EndpointType DNType = CallHistory.EndpointType.AnyDN;
+        public global::CallHistory.EndpointType DNType = global::CallHistory.EndpointType.NotSet;
         public string DN;
         public string DisplayName;
         private string _privateDisplayName = "";
@@ -55,11 +55,11 @@ namespace CallHistoryReceiver
             DN = evt.GetStringParam(prefix + "ep.dn");
             if (evt.GetIntParam(prefix + "ep.dn.type", out iv))
             {
-                DNType = (CallHistory.EndpointType)(int)iv;
+                DNType = (global::CallHistory.EndpointType)(int)iv;
             }
             else
             {
-                DNType = CallHistory.EndpointType.AnyDN;
+                DNType = global::CallHistory.EndpointType.NotSet;
             }
             DisplayName = evt.GetStringParam(prefix + "ep.dn.name");
             _privateDisplayName = evt.GetStringParam(prefix + "ep.disp_name");
@@ -89,7 +89,7 @@ namespace CallHistoryReceiver
             {
                 result += " epname='" + CallerNumber + "'";
             }
-            if (Failure != FailCode.NoFail)
+            if (Failure != FailCode.Ok)
             {
                 result += String.Format(" [{0}]", Failure);
             }
@@ -111,7 +111,7 @@ namespace CallHistoryReceiver
         {
             get
             {
-                if (!string.IsNullOrEmpty(CallerNumber) && (DNType == CallHistory.EndpointType.Direct || DNType == CallHistory.EndpointType.NAT))
+                if (!string.IsNullOrEmpty(CallerNumber) && (DNType == global::CallHistory.EndpointType.Line || DNType == global::CallHistory.EndpointType.LineSet))
                 {
                     return (long)_callTypes.GetCallClass(CallerNumber) + 1;
                 }

@@ -157,7 +157,7 @@ namespace CallHistoryReceiver
         bool OnIncomingCall(CHEvent evt, CallFlowParser parser)
         {
             Participant cp = new Participant(evt);
-            if (cp._info.DNType == EndpointType.Conference)
+            if (cp._info.DNType == EndpointType.ConfPlace)
             {
                 return true; // Skip it, not supported
             }
@@ -165,7 +165,7 @@ namespace CallHistoryReceiver
             parser.AdjustParticipant(cp, evt);
             // For external lines and special menus, the origin name and number from the event take
             // precedence over what the parser filled in.
-            if (cp._info.DNType == EndpointType.ExternalLine || cp._info.DNType == EndpointType.SpecialMenu)
+            if (cp._info.DNType == EndpointType.Line || cp._info.DNType == EndpointType.VMail)
             {
                 if (!string.IsNullOrEmpty(cp.origin_dispname))
                 {
@@ -205,7 +205,7 @@ namespace CallHistoryReceiver
             {
                 return;
             }
-            if (tar._info.DNType == EndpointType.Trunk)
+            if (tar._info.DNType == EndpointType.LineSet)
             {
                 // For trunk targets the dialed string becomes both the name and the number,
                 // because the trunk itself does not identify the far party.
@@ -285,7 +285,7 @@ namespace CallHistoryReceiver
                         // Action values are offset by the failure or cause code. For example,
                         // FailedFwdFrom plus code 3 gives the action three values above
                         // FailedFwdFrom.
-                        lastSegment._act = CallSegment.Action.FailedFwdFrom + (int)fwdTarget._fail_code;
+                        lastSegment._act = CallSegment.Action.Failed + (int)fwdTarget._fail_code;
                         lastSegment._ended_at = evt.Timestamp;
                     }
                 }
@@ -360,9 +360,9 @@ namespace CallHistoryReceiver
                 segment._ended_at = evt.Timestamp;
                 // Only unset or lower actions are overwritten. A segment already marked as a
                 // failed forward keeps its specific code.
-                if (segment._act <= CallSegment.Action.FailedFwdFrom)
+                if (segment._act <= CallSegment.Action.Failed)
 				{
-                    segment._act = CallSegment.Action.FailedFwdFrom + (int)target._fail_code;
+                    segment._act = CallSegment.Action.Failed + (int)target._fail_code;
                 }
             }
             else if (failedTarget is Route) // this is a permitted cast
@@ -374,7 +374,7 @@ namespace CallHistoryReceiver
                     CallSegment segment = FindMyLastSegment(routeTarget, JoinedCall.FindSegmentMask.Ringing);
                     if (segment != null)
 					{
-                        segment._act = CallSegment.Action.FailedFwdFrom + (int)route._fail_code;
+                        segment._act = CallSegment.Action.Failed + (int)route._fail_code;
                         segment._ended_at = evt.Timestamp;
                         return;
                     }
@@ -387,8 +387,8 @@ namespace CallHistoryReceiver
                 CallSegment cs = _segments.Last();
                 cs._part_dst = tgt;
                 cs._ended_at = evt.Timestamp;
-                cs._act = CallSegment.Action.FailedFwdFrom + (int)tgt._fail_code;
-                if (tgt._info.DNType == EndpointType.Unknown)
+                cs._act = CallSegment.Action.Failed + (int)tgt._fail_code;
+                if (tgt._info.DNType == EndpointType.Invalid)
                 {
                     tgt._info.DNType = EndpointType.NotSet;
                     // An unknown endpoint is shown under the number the caller dialed. This
@@ -403,7 +403,7 @@ namespace CallHistoryReceiver
                 // service call rather than a failure.
                 if (evt.Party.Failure == FailCode.ServiceCallOk)
 				{
-                    tgt._info.DNType = EndpointType.Service;
+                    tgt._info.DNType = EndpointType.ServiceCall;
                     parser.FillServiceEndpointInfo(tgt._info, cs._part_src as Participant);
                     cs._act = CallSegment.Action.DialCodeService;
                     // The "^" suffix keeps this UID separate from the plain one, matching what
@@ -460,9 +460,9 @@ namespace CallHistoryReceiver
                 // Only people and bridged or external legs count as answered. Queues, voicemail
                 // and other services connecting do not set IsAnswered.
                 if (answeredPart._info.DNType == EndpointType.Extension ||
-                    answeredPart._info.DNType == EndpointType.Bridge ||
-                    answeredPart._info.DNType == EndpointType.ExternalLine ||
-                    answeredPart._info.DNType == EndpointType.Conference)
+                    answeredPart._info.DNType == EndpointType.DirSip ||
+                    answeredPart._info.DNType == EndpointType.Line ||
+                    answeredPart._info.DNType == EndpointType.ConfPlace)
                 {
                     IsAnswered = true;
                 }
@@ -482,7 +482,7 @@ namespace CallHistoryReceiver
                 }
                 RoutingPoint target = GetRoutingPoint(evt, "target.");
 
-                if (answeredPart._info.DNType == EndpointType.ExternalLine)
+                if (answeredPart._info.DNType == EndpointType.Line)
                 {
                     string dialing = evt.GetStringParam("ep.dialing");
                     if (!string.IsNullOrEmpty(dialing))
@@ -493,13 +493,13 @@ namespace CallHistoryReceiver
                     }
 
                 }
-                else if (answeredPart._info.DNType == EndpointType.VoiceMail)
+                else if (answeredPart._info.DNType == EndpointType.VMail)
                 {
                     string to = evt.GetStringParam("ep.to");
                     if (!string.IsNullOrEmpty(to))
                     {
                         answeredPart._info.DN = to;
-                        if (target != null && target._info.DNType == EndpointType.VoiceMail)
+                        if (target != null && target._info.DNType == EndpointType.VMail)
                         {
                             target._info.DN = to;
                         }
@@ -519,7 +519,7 @@ namespace CallHistoryReceiver
                             CallSegment segment = FindMyLastSegment(dn, JoinedCall.FindSegmentMask.Ringing);
                             if (segment != null)
                             {
-                                segment._act = CallSegment.Action.FailedFwdFrom + (int)dn._fail_code;
+                                segment._act = CallSegment.Action.Failed + (int)dn._fail_code;
                                 setConnected = false;
                             }
                         }
@@ -651,9 +651,9 @@ namespace CallHistoryReceiver
                 return;
             }
             if (joinedParty._info.DNType == EndpointType.Extension ||
-                joinedParty._info.DNType == EndpointType.Bridge ||
-                joinedParty._info.DNType == EndpointType.ExternalLine ||
-                joinedParty._info.DNType == EndpointType.Conference)
+                joinedParty._info.DNType == EndpointType.DirSip ||
+                joinedParty._info.DNType == EndpointType.Line ||
+                joinedParty._info.DNType == EndpointType.ConfPlace)
             {
                 IsAnswered = true;
             }
@@ -661,8 +661,8 @@ namespace CallHistoryReceiver
             CallSegment cs1 = new CallSegment(_att_req._cs_to_continue);
             _att_req._cs_to_continue.SetFinished(evt.Timestamp);
             _att_req._cs_joined_from._act = (_att_req._cs_joined_from._part_src == _att_req._joined) ?
-                CallSegment.Action.XferJoined :
-                CallSegment.Action.XferReplaced;
+                CallSegment.Action.TransferSrc :
+                CallSegment.Action.TransferDst;
             cs1._started_at = evt.Timestamp;
             // Orders the new talk's parties. When both have the same direction, the one that
             // started earlier is the source. Otherwise the inbound one is the source.
@@ -744,7 +744,7 @@ namespace CallHistoryReceiver
             if (target != null)
             {
                 target._end_at = evt.Timestamp;
-                if (target._info.DNType == EndpointType.Trunk &&
+                if (target._info.DNType == EndpointType.LineSet &&
                     string.IsNullOrEmpty(target._info.DisplayName))
 				{
                     target._info.DisplayName = route._dialed;
@@ -754,21 +754,21 @@ namespace CallHistoryReceiver
                     CallSegment cseg = _segments[last];
                     if (cseg._part_dst == target)
                     {
-                        if (cseg._act == CallSegment.Action.Unknown)
+                        if (cseg._act == CallSegment.Action.None)
                         {
                             // A failure without a code, for a caller still waiting in a queue and
                             // not on an external line, is a missed queue attempt. It is resolved
                             // later, not reported as a failure.
                             if (route._fail_code == FailCode.NotSet && 
                                 FindQSegmentInParty(cseg._part_src.Uid, true) != null &&
-                                route._info.DNType != EndpointType.ExternalLine)
+                                route._info.DNType != EndpointType.Line)
                             {
                                 // MissedQCalls will be resolved into ReplacedXXX
                                 cseg._act = CallSegment.Action.MissedQCalls;
                             }
                             else
                             {
-                                cseg._act = CallSegment.Action.FailedFwdFrom + (int)route._fail_code;
+                                cseg._act = CallSegment.Action.Failed + (int)route._fail_code;
                             }
                             cseg._ended_at = evt.Timestamp;
 
@@ -903,7 +903,7 @@ namespace CallHistoryReceiver
                         // Only a talk still open (action Unknown) is marked replaced. The side not
                         // replaced continues in a new talk with the team member, and the member's
                         // recordings move to that talk.
-                        if (lastseg_team != null && lastseg_team._act == CallSegment.Action.Unknown)
+                        if (lastseg_team != null && lastseg_team._act == CallSegment.Action.None)
                         {
                             RoutingPoint rp = lastseg_team._part_src;
                             lastseg_team._part_act = teamMember;
@@ -989,9 +989,9 @@ namespace CallHistoryReceiver
                     return true;
                 }
                 if (joinedParty._info.DNType == EndpointType.Extension ||
-                    joinedParty._info.DNType == EndpointType.Bridge ||
-                    joinedParty._info.DNType == EndpointType.ExternalLine ||
-                    joinedParty._info.DNType == EndpointType.Conference)
+                    joinedParty._info.DNType == EndpointType.DirSip ||
+                    joinedParty._info.DNType == EndpointType.Line ||
+                    joinedParty._info.DNType == EndpointType.ConfPlace)
                 {
                     IsAnswered = true;
                 }
@@ -1009,8 +1009,8 @@ namespace CallHistoryReceiver
                 }
                 _att_req._cs_to_continue.SetFinished(evt.Timestamp);
                 _att_req._cs_joined_from._act = (_att_req._cs_joined_from._part_src == _att_req._joined) ?
-                    CallSegment.Action.XferJoined :
-                    CallSegment.Action.XferReplaced;
+                    CallSegment.Action.TransferSrc :
+                    CallSegment.Action.TransferDst;
                 cs._started_at = evt.Timestamp;
                 if (joinedParty._is_inbound == _att_req._staying._is_inbound ?
                     joinedParty._start_at < _att_req._staying._start_at : joinedParty._is_inbound)
@@ -1072,7 +1072,7 @@ namespace CallHistoryReceiver
                     // A missed queue attempt ends at the removal time. Otherwise it ends when the
                     // last segment started.
                     DateTime endEventTime = (cs_end._act == CallSegment.Action.MissedQCalls) ? evt.Timestamp : cs_end._started_at;
-                    if (well_known_cs._act == CallSegment.Action.Unknown && well_known_cs._type == CallSegment.Type.Talking)
+                    if (well_known_cs._act == CallSegment.Action.None && well_known_cs._type == CallSegment.Type.Talking)
                     {
                         well_known_cs.SetTerminated(endEventTime, rp);
                     }
@@ -1086,7 +1086,7 @@ namespace CallHistoryReceiver
                         well_known_cs.SetFinished(evt.Timestamp);
                     }
                 }
-                else if (well_known_cs._act != CallSegment.Action.Unknown)
+                else if (well_known_cs._act != CallSegment.Action.None)
 				{
                     // We've got a disconnected segment, add it
                     well_known_cs.SetFinished(evt.Timestamp);
@@ -1098,7 +1098,7 @@ namespace CallHistoryReceiver
             CallSegment talkSegment = _segments.
                 Where(x => x._type == CallSegment.Type.Talking &&
                             (x._part_src == rp || x._part_dst == rp))
-                            .LastOrDefault(x => x._part_dst._info.DNType != EndpointType.VoiceMail && 
+                            .LastOrDefault(x => x._part_dst._info.DNType != EndpointType.VMail && 
                             x._part_dst._info.DNType != EndpointType.NotSet);
             if (talkSegment == null)
 			{
@@ -1112,7 +1112,7 @@ namespace CallHistoryReceiver
                 foreach(var recording in rp.RecordingList.Where(x => x.Segment == null))
                 {
                     recording.Segment = talkSegment;
-                    if (_segments.LastOrDefault(x => x._part_dst._info.DNType == EndpointType.Queue || x._part_dst._info.DNType == EndpointType.RingGroup || x._part_dst._info.DNType == EndpointType.HuntGroup) is CallSegment serviceSegment)
+                    if (_segments.LastOrDefault(x => x._part_dst._info.DNType == EndpointType.Queue || x._part_dst._info.DNType == EndpointType.GroupRA || x._part_dst._info.DNType == EndpointType.GroupH) is CallSegment serviceSegment)
                     {
                         recording.GroupSegment = serviceSegment;
                     }
@@ -1148,13 +1148,13 @@ namespace CallHistoryReceiver
                         // The call ended with nothing answered. It is a failure when the source
                         // has a code of at least Ok, otherwise NoRouteExists. A missing
                         // destination is filled with a failed target built from the dialed number.
-                        if (cs_end._act == CallSegment.Action.Unknown)
+                        if (cs_end._act == CallSegment.Action.None)
                         {                            
                             // That was really simple...
                             if (ditch._fail_code >= FailCode.Ok)
                             {
                                 // Looks like there is error
-                                cs_end._act = CallSegment.Action.FailedFwdFrom + (int)ditch._fail_code;
+                                cs_end._act = CallSegment.Action.Failed + (int)ditch._fail_code;
                             }
                             else
                             {
@@ -1182,7 +1182,7 @@ namespace CallHistoryReceiver
                         for (int last = _segments.Count - 2; last >= 0; last--)
                         {
                             cs_end = _segments[last];
-                            if (cs_end._type == CallSegment.Type.Talking && cs_end._act == CallSegment.Action.Unknown)
+                            if (cs_end._type == CallSegment.Type.Talking && cs_end._act == CallSegment.Action.None)
 							{
                                 if (cs_end._part_src == ditch)
                                 {
@@ -1223,7 +1223,7 @@ namespace CallHistoryReceiver
             // Segments still Unknown at disconnect were never resolved and are not saved.
             foreach (CallSegment segmentRm in _segments)
             {
-                if (segmentRm._act == CallSegment.Action.Unknown)
+                if (segmentRm._act == CallSegment.Action.None)
                 {
                     toRemove.Add(segmentRm);
                 }
@@ -1336,11 +1336,11 @@ namespace CallHistoryReceiver
                         // destination is, and 0 otherwise.
                         int call_type = 0;
                         PartyInfo src = Segment?._part_src?._info;
-                        if (src?.DNType == EndpointType.ExternalLine)
+                        if (src?.DNType == EndpointType.Line)
                         {
                             call_type = 1;
                         }
-                        else if (Segment?._part_dst?._info?.DNType == EndpointType.ExternalLine)
+                        else if (Segment?._part_dst?._info?.DNType == EndpointType.Line)
                         {
                             call_type = 2;
                         }
@@ -1356,9 +1356,9 @@ namespace CallHistoryReceiver
                             // "Bob:Sales".
                             if (GroupSegment?._part_dst?._info != null && 
                                 call_type == 1 && 
-                                SOLLAVEX.Configuration.PhoneSystem.Root.GetParameterValue("APPENDCIDQUEUE") == "1")
+                                TCX.Configuration.PhoneSystem.Root.GetParameterValue("APPENDCIDQUEUE") == "1")
                             {
-                                if (SOLLAVEX.Configuration.PhoneSystem.Root.GetParameterValue("PREPENDNAMETOCID") == "1")
+                                if (TCX.Configuration.PhoneSystem.Root.GetParameterValue("PREPENDNAMETOCID") == "1")
                                 {
                                     dispName = GroupSegment._part_dst._info.DisplayName + ":" + dispName;
                                 }

@@ -25,30 +25,30 @@ namespace CallHistoryReceiver
         /// <returns></returns>
         internal static bool is_same(RoutingPoint p1, RoutingPoint p2)
         {
-            if (p1._info.DNType == CallHistory.EndpointType.NAT && p2 is Route)
+            if (p1._info.DNType == global::CallHistory.EndpointType.LineSet && p2 is Route)
             {
                 Route rt = p2 as Route;
                 return p1.Uid == rt._target_puid;
             }
-            else if (p1._info.DNType == CallHistory.EndpointType.NAT && p2 is Participant)
+            else if (p1._info.DNType == global::CallHistory.EndpointType.LineSet && p2 is Participant)
             {
                 Participant p = p2 as Participant;
                 return p1.Uid == p._target_puid;
             }
-            else if (p2._info.DNType == CallHistory.EndpointType.NAT && p1 is Route)
+            else if (p2._info.DNType == global::CallHistory.EndpointType.LineSet && p1 is Route)
             {
                 Route rt = p1 as Route;
                 return p2.Uid == rt._target_puid;
             }
-            else if (p2._info.DNType == CallHistory.EndpointType.NAT && p1 is Participant)
+            else if (p2._info.DNType == global::CallHistory.EndpointType.LineSet && p1 is Participant)
             {
                 Participant p = p1 as Participant;
                 return p2.Uid == p._target_puid;
             }
             // если оба Direct с одним и тем же DN,
             // то сравниваются номера звонящих
-            else if (p1._info.DNType == CallHistory.EndpointType.Direct &&
-                p2._info.DNType == CallHistory.EndpointType.Direct &&
+            else if (p1._info.DNType == global::CallHistory.EndpointType.Line &&
+                p2._info.DNType == global::CallHistory.EndpointType.Line &&
                 p1._info.DN == p2._info.DN)
             {
                 return p1._info.CallerNumber == p2._info.CallerNumber;

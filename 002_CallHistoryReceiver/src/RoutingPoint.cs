@@ -84,7 +84,7 @@ namespace CallHistoryReceiver
         {
             _info = partyFactory.GetParty();
             _info.DN = "EndCall";
-            _info.DNType = CallHistory.EndpointType.Undefined;
+            _info.DNType = global::CallHistory.EndpointType.EndCall;
             _info.UID = new Random().Next().ToString();
         }
 
