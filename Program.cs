@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Autofac;
 using CallHistoryReceiver;
 using CallHistoryReceiver.Autofac;
@@ -9,12 +10,18 @@ using TCX.Configuration;
 namespace Backend
 {
     /// <summary>
-    /// Starts the call-history receiver with the phone system's configuration and runs until Ctrl+C or SIGTERM.
+    /// Without arguments: starts the call-history receiver with the phone system's configuration and runs until
+    /// Ctrl+C or SIGTERM. "convert [startIndex]": converts the legacy call records.
     /// </summary>
     public static class Program
     {
-        public static int Main(string[] args)
+        public static async Task<int> Main(string[] args)
         {
+            if (args.Length > 0 && args[0] == "convert")
+            {
+                return await Convert(args.Length > 1 ? int.Parse(args[1]) : (int?)null);
+            }
+
             var builder = new ContainerBuilder();
             builder.RegisterModule<CallHistoryReceiverModule>();
             using var container = builder.Build();
@@ -30,6 +37,21 @@ namespace Backend
 
             receiver.Stop();
             Console.WriteLine("Call-history receiver stopped.");
+            return 0;
+        }
+
+        static async Task<int> Convert(int? startIndex)
+        {
+            var converter = new CallHistoryConverter();
+            converter.LogMessageNotify += (severity, message) => Console.WriteLine($"{severity}: {message}");
+            converter.Initialize(ApplicationConfiguration.Instance.DBConnectionString, PhoneSystem.Root);
+            if (startIndex.HasValue)
+            {
+                converter.SetStartIndex(startIndex.Value);
+            }
+            var count = await converter.ConvertAll(new HistoryResolver());
+            Console.WriteLine($"Converted {count} call records.");
+            converter.Dispose();
             return 0;
         }
     }

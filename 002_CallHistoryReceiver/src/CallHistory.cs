@@ -115,6 +115,7 @@ namespace CallHistoryReceiver
             try
             {
                 var x = rdr.GetValue<int>("idcallhistory3");
+                _idcallhistory3 = x;
                 _idch = x.ToString();
                 _starttime = rdr.GetDateTime("starttime");
                 _endtime = rdr.GetDateTime("endtime");
@@ -527,13 +528,13 @@ namespace CallHistoryReceiver
                     else
                     {
                         dcs = new CallSegment(scs);
-                        AddSegment(segments, cd._order, dcs);
-                        dcs._part_src = pfrom;
-                        dcs._part_dst = pto;
                         // The ringing segment is only added when the answer time differs from the
                         // start time. A leg answered instantly goes straight to talking.
                         if (cd._start_time != cd._answer_time.Value)
                         {
+                            AddSegment(segments, cd._order, dcs);
+                            dcs._part_src = pfrom;
+                            dcs._part_dst = pto;
                             dcs._type = CallSegment.Type.Ringing;
                             dcs._act = CallSegment.Action.Connected;
                             dcs._started_at = cd._start_time;

@@ -52,6 +52,87 @@ namespace CallHistoryReceiver
             // returned by it.
             return rec.Succeeded;
         }
+        /// <summary>
+        /// Converts every callhistory3 record after the start index, _max_read at a time, and deletes
+        /// each converted record with its calldetails when DeleteConverted is set. Records that fail
+        /// stay. Returns the number of records converted.
+        /// </summary>
+        public async Task<int> ConvertAll(HistoryResolver resolver)
+        {
+            if (!await OpenDB())
+            {
+                return 0;
+            }
+            int converted = 0, failed = 0;
+            while (true)
+            {
+                var records = new List<ICallHistory>();
+                int rows = 0;
+                // One connection serves reading and converting, so the batch is read in full before
+                // any record is converted.
+                using (var cmd = await CreateCommand("SELECT * FROM callhistory3 WHERE idcallhistory3 > @last ORDER BY idcallhistory3 LIMIT @max"))
+                {
+                    cmd.Parameters.AddWithValue("last", int.Parse(_last_ch3_id));
+                    cmd.Parameters.AddWithValue("max", _max_read);
+                    using (var reader = await cmd.ExecuteReaderAsync())
+                    {
+                        while (await reader.ReadAsync())
+                        {
+                            rows++;
+                            // Advanced before filling, so a bad row is never read twice.
+                            _last_ch3_id = reader.GetInt32(reader.GetOrdinal("idcallhistory3")).ToString();
+                            var rec = resolver.ResolveCallHistory(this);
+                            if (rec.Fill(new MyDataReader(reader)))
+                                records.Add(rec);
+                            else
+                                failed++;
+                        }
+                    }
+                }
+                if (rows == 0)
+                {
+                    break;
+                }
+                foreach (var rec in records)
+                {
+                    if (!await ConvertCall(rec, null))
+                    {
+                        failed++;
+                        continue;
+                    }
+                    converted++;
+                    if (DeleteConverted)
+                    {
+                        await DeleteRecord(rec._idcallhistory3);
+                    }
+                }
+            }
+            Log("converted {0}, failed {1}", converted, failed);
+            return converted;
+        }
+
+        async Task DeleteRecord(long id)
+        {
+            await _DB.BeginTransaction();
+            try
+            {
+                foreach (var sql in new[] { "DELETE FROM calldetails WHERE idcallhistory2 = @id", "DELETE FROM callhistory3 WHERE idcallhistory3 = @id" })
+                {
+                    using (var cmd = await CreateCommand(sql))
+                    {
+                        cmd.Parameters.AddWithValue("id", (int)id);
+                        await cmd.ExecuteNonQueryAsync();
+                    }
+                }
+                await _DB.EndTransaction();
+            }
+            catch (Exception ex)
+            {
+                await _DB.CancelTransaction();
+                Error("Failed to delete converted callhistory3 record {0}: {1}", id, ex.ToString());
+            }
+        }
+
         public void Dispose()
         {
             // close DB connections

@@ -42,16 +42,16 @@ namespace Backend.Tests
 
         /// <summary>A party: type 1 participant, 2 target, 3 route; dnType an EndpointType number.</summary>
         public static (string, object)[] Party(string id, int type, string dn, int dnType, params (string, object)[] more) =>
-            new (string, object)[] { ("ep.party.id", id), ("ep.party.type", type), ("ep.dn", dn), ("ep.dn.type", dnType), ("ep.name", dn) }.Concat(more).ToArray();
+            new (string, object)[] { ("ep.party.id", id), ("ep.party.type", type), ("ep.dn", dn), ("ep.dn.type", dnType), ("ep.name", dn), ("ep.dn.name", dn) }.Concat(more).ToArray();
 
         static (string, object)[] With((string, object)[] a, params (string, object)[] b) => a.Concat(b).ToArray();
 
         /// <summary>
-        /// from calls to: incoming call, target, route; answered after 5 s and ended at 65 s, or given up at 20 s.
+        /// from calls to: incoming call, target, route; answered after 5 s and ended at `end` (65 s), or given up at 20 s.
         /// The route on an external line (dnType 1) dials `dialing`.
         /// </summary>
         public static (string, object)[][] Call(string chid, string from, string to, bool answered = true, int fromType = 0, int toType = 0,
-            string dialed = null, string dialing = null, string number = null, params (string, object)[][] extra)
+            string dialed = null, string dialing = null, string number = null, double end = 65, params (string, object)[][] extra)
         {
             var route = Party("R" + chid, 3, to, toType, ("orig.party.id", "A" + chid), ("target.party.id", "B" + chid), ("ep.dialing", dialing ?? to));
             var events = new List<(string, object)[]>
@@ -67,10 +67,10 @@ namespace Backend.Tests
             events.AddRange(extra);
             if (answered)
             {
-                events.Add(Event(4, 65, chid, route));
+                events.Add(Event(4, end, chid, route));
             }
-            events.Add(Event(4, answered ? 65 : 20, chid, Party("A" + chid, 1, from, fromType)));
-            events.Add(Event(6, answered ? 65.1 : 20.1, chid));
+            events.Add(Event(4, answered ? end : 20, chid, Party("A" + chid, 1, from, fromType)));
+            events.Add(Event(6, answered ? end + 0.1 : 20.1, chid));
             return events.ToArray();
         }
     }
