@@ -6,16 +6,16 @@ namespace CrmIntegration
     /// <summary>
     /// Holds helpers the serializer uses when deciding whether to write optional elements.
     /// </summary>
-    public static class CrmIntegrationTemplateExtensions
+    public static partial class CrmIntegrationTemplateExtensions
     {
         /// <summary>
-        /// A null object and an object with all three collections empty both count as having no
-        /// content.
+        /// A null object and an object with all three collections empty or null both count as having
+        /// no content.
         /// </summary>
         internal static bool HasContent(this RequestObject requestObject)
         {
-            // The child arrays must not be null, which holds for default-constructed objects.
-            return requestObject != null && (requestObject.Arrays.Any() || requestObject.Objects.Any() || requestObject.Values.Any());
+            // After loading, a kind missing from the XML leaves its array null.
+            return requestObject != null && ((requestObject.Arrays?.Any() ?? false) || (requestObject.Objects?.Any() ?? false) || (requestObject.Values?.Any() ?? false));
         }
     }
 }

@@ -3,7 +3,7 @@ using SolbeTor;
 
 namespace CrmIntegration
 {
-    public static class CrmIntegrationTemplateExtensions
+    public static partial class CrmIntegrationTemplateExtensions
     {
         public static bool IsReportCallSupported(this CrmIntegrationTemplate template)
         {
@@ -34,17 +34,6 @@ namespace CrmIntegration
             }
 
             return !(checkCondition && !skipByCondition);
-        }
-
-        /// <summary>
-        /// True when any of the three collections has at least one entry; null collections count as
-        /// empty.
-        /// </summary>
-        internal static bool HasContent(this RequestObject requestObject)
-        {
-            return (requestObject.Arrays != null && requestObject.Arrays.Any())
-                   || (requestObject.Objects != null && requestObject.Objects.Any())
-                   || (requestObject.Values != null && requestObject.Values.Any());
         }
 
         /// <summary>

@@ -178,11 +178,11 @@ namespace CrmIntegration
         {
             switch (callType)
             {
-                case CallHistoryReceiver.CallType.Inbound:
+                case CallHistoryReceiver.CallType.Incoming:
                     return isAnswered ? CallType.Inbound : CallType.Missed;
                 case CallHistoryReceiver.CallType.Missed:
                     return CallType.Missed;
-                case CallHistoryReceiver.CallType.Outbound:
+                case CallHistoryReceiver.CallType.Outgoing:
                     return isAnswered ? CallType.Outbound : CallType.Notanswered;
                 case CallHistoryReceiver.CallType.Unknown:
                     return CallType.Unknown;
@@ -243,9 +243,9 @@ namespace CrmIntegration
                     return;
                 }
 
-                // Only destination-party events are queued; Post also returns false once Stop has
+                // Only calls with an outside party are queued; Post also returns false once Stop has
                 // completed the block.
-                if (e.PartyDNType == CallHistoryReceiver.PartyType.Destination && !_source.Post(e))
+                if (e.PartyDNType == global::CallHistory.DNType.ExternalLine && !_source.Post(e))
                 {
                     Log.Warn($"CRM: Discarded call journaling due to queue capacity or service stop");
                 }

@@ -2,13 +2,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
-using CrmIntegration.Core;
 using GenericUtilsNet;
 using LoggerNet;
 using OptionalServicesLib;
-using SOLLAVEX.Configuration;
-using SOLLAVEX.IntegrationAddOn;
-using SOLLAVEXLicenseWrapper;
+using TCX.Configuration;
+using TCXLicenseWrapper;
 
 namespace CrmIntegration
 {
@@ -53,13 +51,13 @@ namespace CrmIntegration
         {
             _license = license;
             // A failed parse sets the value to 0, which turns lookups off.
-            int.TryParse(SOLLAVEX.Configuration.PhoneSystem.Root.GetParameterValue("PHONEBOOK_MIN_MATCH"), out _phoneBookMinMatch);
+            int.TryParse(PhoneSystem.Root.GetParameterValue("PHONEBOOK_MIN_MATCH"), out _phoneBookMinMatch);
             // Runs before the event handlers are attached, so the first bridge line found at
             // startup is set before any change events arrive.
             InitializeWebRTCExtension();
-            SOLLAVEX.Configuration.PhoneSystem.Root.Inserted += Root_Updated;
-            SOLLAVEX.Configuration.PhoneSystem.Root.Updated += Root_Updated;
-            SOLLAVEX.Configuration.PhoneSystem.Root.Deleted += Root_Deleted;
+            PhoneSystem.Root.Inserted += Root_Updated;
+            PhoneSystem.Root.Updated += Root_Updated;
+            PhoneSystem.Root.Deleted += Root_Deleted;
             return Task.CompletedTask;
         }
 
@@ -68,9 +66,9 @@ namespace CrmIntegration
             // Pending lookups are finished first; events can still arrive until the handlers below
             // are removed.
             await _processorChainFactory.Complete();
-            SOLLAVEX.Configuration.PhoneSystem.Root.Deleted -= Root_Deleted;
-            SOLLAVEX.Configuration.PhoneSystem.Root.Inserted -= Root_Updated;
-            SOLLAVEX.Configuration.PhoneSystem.Root.Updated -= Root_Updated;
+            PhoneSystem.Root.Deleted -= Root_Deleted;
+            PhoneSystem.Root.Inserted -= Root_Updated;
+            PhoneSystem.Root.Updated -= Root_Updated;
         }
 
         /// <summary>
@@ -79,7 +77,7 @@ namespace CrmIntegration
         /// </summary>
         private void InitializeWebRTCExtension()
         {
-            foreach (ExternalLine externalLine in SOLLAVEX.Configuration.PhoneSystem.Root.GetExternalLines())
+            foreach (ExternalLine externalLine in PhoneSystem.Root.GetExternalLines())
             {
                 // Compares with the exact string "1"; any other value, including null, does not
                 // count.

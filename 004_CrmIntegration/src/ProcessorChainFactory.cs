@@ -135,7 +135,7 @@ namespace CrmIntegration
                 return;
             };
 
-            var task = new ProcessingTask(number, connection.IsInbound ? InteractionTypes.INCOMING : InteractionTypes.OUTGOING, connections);
+            var task = new ProcessingTask(number, connection.IsInbound ? InteractionTypes.InboundCall : InteractionTypes.OutboundCall, connections);
             NumberProcessorFunc final = _queue.Create(task, GetDNFromConnection(connection), removeFromProcessing);
             // The same delegate coming back means no CRM processor is configured, so the number is
             // neither registered nor processed.
