@@ -39,7 +39,7 @@ namespace CrmIntegration
                 {
                     // The limit is read again for each batch, so a change to the template applies
                     // from the next batch. If it is missing, the limit is 2.
-                    var maxConcurrency = _crmProcessor.Default?.Template?.ConnectionOptions.MaxCouncurrentRequests ?? 2;
+                    var maxConcurrency = _crmProcessor.Default?.Template?.ConnectionOptions?.MaxCouncurrentRequests ?? 2;
                     Log.Info("CRM: maxConcurrency={0}", maxConcurrency);
                     await Util.RunWithMaxDegreeOfConcurrency(maxConcurrency, items);
                 }

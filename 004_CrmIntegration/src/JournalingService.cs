@@ -79,8 +79,9 @@ namespace CrmIntegration
 
                         if (template.IsReportCallSupported())
                         {
-                            // Bounds how many ReportCall requests for this batch run in parallel.
-                            var maxConcurrency = template.ConnectionOptions.MaxCouncurrentRequests;
+                            // Bounds how many ReportCall requests for this batch run in parallel; 2
+                            // when the template has no Connection element.
+                            var maxConcurrency = template.ConnectionOptions?.MaxCouncurrentRequests ?? 2;
 
                             Log.Info("CRM: about to report {0} calls at maxConcurrency {1}", callsToProcess.Count, maxConcurrency);
 

@@ -167,7 +167,7 @@ namespace Backend.Tests
 
         const string AnnJson = """{"id":1,"firstName":"Ann","lastName":"Lee","phone":"5551234","email":"ann@example.com"}""";
 
-        static FakeCrm.Response Contacts(FakeCrm.Request r) => r.PathAndQuery switch
+        internal static FakeCrm.Response Contacts(FakeCrm.Request r) => r.PathAndQuery switch
         {
             "/contacts?phone=5551234" => new(200, "{\"contacts\":[" + AnnJson + ",{\"id\":2,\"phone\":\"5551234\"},{\"id\":3,\"firstName\":\"Bob\",\"phone\":\"5550000\"}]}"),
             "/leads?phone=5551234" => new(200, "<leads><lead id=\"10\"><name>Dee</name><phone>+1 555 1234</phone></lead><lead id=\"11\"><name>Eve</name><phone>999</phone></lead></leads>", "text/xml"),

@@ -70,21 +70,29 @@ namespace Backend.Tests
 
         /// <summary>
         /// The processor of a template, as the program gets it: the template file named by CRM_TEMPLATE, loaded by
-        /// the CRM processor factory from the container of CrmIntegrationModule; ApiUrl points at this listener.
+        /// the CRM processor factory from the program's container; ApiUrl points at this listener.
         /// </summary>
         public ICrmProcessor Processor(string templateXml, string parameters = "", string more = "") =>
             Factory(templateXml, parameters, more).Default.Processor;
 
-        public ICrmProcessorFactory Factory(string templateXml, string parameters = "", string more = "")
+        public ICrmProcessorFactory Factory(string templateXml, string parameters = "", string more = "") =>
+            Container(templateXml, parameters, more).Resolve<ICrmProcessorFactory>();
+
+        public IContainer Container(string templateXml, string parameters = "", string more = "")
+        {
+            Pbx.Load($$"""{ "Parameters": { {{Parameters(templateXml)}} {{parameters}} } {{more}} }""");
+            var builder = new ContainerBuilder();
+            builder.RegisterModule<CallHistoryReceiver.Autofac.CallHistoryReceiverModule>();
+            builder.RegisterModule<CrmIntegrationModule>();
+            return builder.Build();
+        }
+
+        /// <summary>CRM_TEMPLATE naming the template written to a file, PHONEBOOK_MIN_MATCH 7 and ApiUrl.</summary>
+        public string Parameters(string templateXml)
         {
             var file = Path.Combine(Pbx.TempFolder(), "template.xml");
             File.WriteAllText(file, templateXml);
-            Pbx.Load($$"""
-                { "Parameters": { "CRM_TEMPLATE": "{{file}}", "PHONEBOOK_MIN_MATCH": "7", "ApiUrl": "{{Url}}" {{parameters}} } {{more}} }
-                """);
-            var builder = new ContainerBuilder();
-            builder.RegisterModule<CrmIntegrationModule>();
-            return builder.Build().Resolve<ICrmProcessorFactory>();
+            return $"\"CRM_TEMPLATE\": \"{file}\", \"PHONEBOOK_MIN_MATCH\": \"7\", \"ApiUrl\": \"{Url}\"";
         }
     }
 }

@@ -104,7 +104,7 @@ namespace Backend.Tests
         public readonly ICHReceiver Receiver;
         public int Port;
 
-        public RunningReceiver(string parameters = "", Action<PhoneSystem> setup = null)
+        public RunningReceiver(string parameters = "", bool crm = false)
         {
             Port = FreePort();
             var logs = Pbx.TempFolder();
@@ -114,10 +114,13 @@ namespace Backend.Tests
                                   "BILLINGCODE": "*7", "SETAWAY": "*30", "CALLRECORDSROOT": "{{logs}}" {{parameters}} },
                   {{Config}} }
                 """);
-            setup?.Invoke(Root);
             Db.Reset();
             var builder = new ContainerBuilder();
             builder.RegisterModule<CallHistoryReceiverModule>();
+            if (crm)
+            {
+                builder.RegisterModule<CrmIntegration.CrmIntegrationModule>();
+            }
             Container = builder.Build();
             Receiver = Container.Resolve<ICHReceiver>();
             Receiver.Start(ApplicationConfiguration.Instance.DBConnectionString, PhoneSystem.Root);
