@@ -284,12 +284,12 @@ namespace CallHistoryReceiver
 
         /// <summary>
         /// Commas are stripped because the default template separates fields with commas; a null
-        /// display name throws here.
+        /// display name gives an empty field.
         /// </summary>
         private string GetAsDisplayName(string dispname)
         {
             // clean out any ',' as it delimits the fields in CDR.
-            return dispname.Replace(",", null);
+            return (dispname ?? "").Replace(",", null);
         }
 
         private string GetTime(DateTime dt)

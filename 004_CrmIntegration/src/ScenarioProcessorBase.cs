@@ -169,6 +169,7 @@ namespace CrmIntegration
 
         private async Task<string> SendRequest(ScenarioRequest request, IValueManager valueManager, CancellationToken token)
         {
+            using var client = await _httpClientProvider.Create(token);
             var url = Evaluate(request.Url, 1, valueManager);
             string body = null;
             if (request.PostValues.HasContent() && !request.PostValues.IsSkipped(_context, valueManager))
@@ -196,7 +197,6 @@ namespace CrmIntegration
                     string.IsNullOrEmpty(request.RequestContentType) ? "application/json" : request.RequestContentType);
             }
 
-            using var client = await _httpClientProvider.Create(token);
             using var response = await client.SendAsync(message, token);
             if ((int)response.StatusCode == 429)
             {

@@ -28,10 +28,14 @@ namespace Backend.Tests
             File.WriteAllText(Path.Combine(folder, "cdr.log"), new string('x', 1024 * 1024));
             using var rx = new RunningReceiver(CdrParameters(folder, "1", """, "CDR_LOGGING_FILESIZE": "1" """));
             rx.Send(Wire.Frame(Wire.Call("40", "100", "101")));
-            Db.WaitUntil(() => File.Exists(Path.Combine(folder, "cdr.log")) && new FileInfo(Path.Combine(folder, "cdr.log")).Length < 1000);
+            // An outside caller: the caller's frames carry no display name and no target.
+            rx.Send(Wire.Frame(Wire.Call("49", "01632960123", "101", fromType: 1).Select(e => e.Contains(("ep.party.id", "A49"))
+                ? e.Where(f => f.Item1 != "ep.dn.name" && f.Item1 != "target").ToArray() : e).ToArray()));
+            Db.WaitUntil(() => File.Exists(Path.Combine(folder, "cdr.log")) && File.ReadAllText(Path.Combine(folder, "cdr.log")).Contains(",49,"));
 
             Assert.Equal(1024 * 1024, new FileInfo(Assert.Single(Directory.GetFiles(folder, "cdr-*.log"))).Length);
-            Assert.Equal("Call 1,40,00:01:00,2024/01/01 10:00:00,2024/01/01 10:00:05,2024/01/01 10:01:05,TerminatedByDst,100,101,100,101,101,,,,,,,Chain: 100;101;,\r\n\n",
+            Assert.Equal("Call 1,40,00:01:00,2024/01/01 10:00:00,2024/01/01 10:00:05,2024/01/01 10:01:05,TerminatedByDst,100,101,100,101,101,,,,,,,Chain: 100;101;,\r\n\n"
+                + "Call 2,49,00:01:00,2024/01/01 10:00:00,2024/01/01 10:00:05,2024/01/01 10:01:05,TerminatedByDst,01632960123,101,01632960123,101,,,,,,,,Chain: 01632960123;101;,\r\n\n",
                 File.ReadAllText(Path.Combine(folder, "cdr.log")));
         }
 

@@ -50,7 +50,7 @@ namespace Backend.Tests
         {
             var tokens = 0;
             using var crm = new FakeCrm(r => r.PathAndQuery == "/token"
-                ? new(200, $"{{\"access_token\":\"tok{++tokens}\",\"expires_in\":2,\"refresh_token\":\"r{tokens}\"}}")
+                ? new(200, $"{{\"access_token\":\"tok{++tokens}\",\"expires_in\":2,\"refresh_token\":\"r{tokens}\",\"session\":\"s{tokens}\"}}")
                 : new(200, r.Headers["Authorization"] + " " + r.Headers["X-Tenant"], "text/plain"));
             var processor = crm.Processor(Template("""<Authentication Type="Scenario"><Value>Auth</Value></Authentication>""",
                 """<Parameter Name="Refresh" Type="OAuth" Default="r0" />""", """
@@ -63,6 +63,7 @@ namespace Backend.Tests
                     <Variable Name="AccessToken">access_token</Variable>
                     <Variable Name="ExpiresIn">expires_in</Variable>
                     <Variable Name="NewRefresh">refresh_token</Variable>
+                    <Variable Name="Session">session</Variable>
                   </Variables>
                   <Outputs>
                     <Output Type="Bearer" Value="[AccessToken]" />
@@ -72,15 +73,21 @@ namespace Backend.Tests
                     <Output Type="HeaderValue" Value="t1" />
                   </Outputs>
                 </Scenario>
+                <Scenario Id="Session" Type="REST">
+                  <Request Url="[ApiUrl]/echo?session=[Session]" RequestType="GET" ResponseType="PlainText" />
+                  <Outputs><Output Type="Result" Value="[value]" /></Outputs>
+                  <Variables><Variable Name="value">value</Variable></Variables>
+                </Scenario>
                 """));
+            string Session() => processor.ExecuteScenarioByName("Session", new Dictionary<string, object>()).Result;
 
-            Assert.Equal("Bearer tok1 t1", Echo(processor));
+            Assert.Equal("Bearer tok1 t1", Session());
             Assert.Equal("Bearer tok1 t1", Echo(processor));
             Assert.Equal("r1", PhoneSystem.Root.GetParameterValue("Refresh"));
             Thread.Sleep(2100);
-            Assert.Equal("Bearer tok2 t1", Echo(processor));
+            Assert.Equal("Bearer tok2 t1", Session());
 
-            Assert.Equal(new[] { "POST /token", "GET /echo", "GET /echo", "POST /token", "GET /echo" }, crm.Paths());
+            Assert.Equal(new[] { "POST /token", "GET /echo?session=s1", "GET /echo", "POST /token", "GET /echo?session=s2" }, crm.Paths());
             Assert.Equal(new[] { "{\"refresh_token\":\"r0\"}", "{\"refresh_token\":\"r1\"}" }, crm.Requests.Where(r => r.PathAndQuery == "/token").Select(r => r.Body));
             Assert.Null(crm.Requests[0].Headers["Authorization"]);
         }
