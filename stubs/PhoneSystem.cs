@@ -71,10 +71,6 @@ namespace TCX.Configuration
         public event NotificationEventHandler Updated;
         public event NotificationEventHandler Deleted;
 
-        public void RaiseInserted(NotificationEventArgs e) => Raise(Inserted, e);
-        public void RaiseUpdated(NotificationEventArgs e) => Raise(Updated, e);
-        public void RaiseDeleted(NotificationEventArgs e) => Raise(Deleted, e);
-
         void Raise(NotificationEventHandler handler, NotificationEventArgs e)
         {
             if (handler == null)
@@ -207,17 +203,12 @@ namespace TCX.Configuration
 
         public Statistics[] InitializeStatistics(string name) => Read<Statistics>(x => x.SetName == name);
 
-        public void SetStatistics(string set, string key, IDictionary<string, string> fields) =>
-            Change<Statistics>(x => x.SetName == set && x.Key == key, () => new Statistics { SetName = set, Key = key },
-                x => x.Fields = new Dictionary<string, string>(fields));
-
-        public ActiveConnection AddConnection(string dnNumber, string externalParty, bool isInbound, ConnectionStatus status, string internalPartyNumber = null)
+        public ActiveConnection AddConnection(string dnNumber, string externalParty, bool isInbound, ConnectionStatus status)
         {
             ActiveConnection added = null;
             Change<ActiveConnection>(x => false, () => new ActiveConnection
             {
                 DN = GetDNByNumber(dnNumber),
-                InternalParty = internalPartyNumber == null ? null : GetDNByNumber(internalPartyNumber),
                 ExternalParty = externalParty ?? "",
                 IsInbound = isInbound,
                 Status = status,
@@ -228,11 +219,6 @@ namespace TCX.Configuration
             });
             return added;
         }
-
-        public void UpdateConnection(int id, ConnectionStatus status) =>
-            Change<ActiveConnection>(x => x.ID == id, null, x => x.Status = status);
-
-        public void RemoveConnection(int id) => Remove<ActiveConnection>(x => x.ID == id);
 
         /// <summary>Merges the pairs into the stored connection with the same ID.</summary>
         public void AttachConnectionData(ActiveConnection connection, IDictionary<string, string> data) =>

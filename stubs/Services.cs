@@ -3,11 +3,6 @@
 using System;
 using System.Threading.Tasks;
 
-namespace TCX
-{
-    public static class TcxNamespaceMarker { }
-}
-
 namespace TCX.PSCom
 {
     public static class PsComNamespaceMarker { }

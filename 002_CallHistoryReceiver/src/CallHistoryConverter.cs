@@ -52,6 +52,7 @@ namespace CallHistoryReceiver
             // returned by it.
             return rec.Succeeded;
         }
+
         /// <summary>
         /// Converts every callhistory3 record after the start index, _max_read at a time, and deletes
         /// each converted record with its calldetails when DeleteConverted is set. Records that fail

@@ -65,12 +65,12 @@ namespace CrmIntegration
                 // Element text keeps the XML's line breaks and indentation; paths are used trimmed.
                 foreach (var scenario in template.Scenarios)
                 {
-                    foreach (var rule in (scenario.RuleGroups ?? new MatchingRuleGroup[0]).SelectMany(g => g.Rules ?? new MatchingRule[0])
-                        .Concat((scenario.Variables ?? new ScenarioVariable[0]).SelectMany(v => v.Filter ?? new MatchingRule[0])))
+                    foreach (var rule in (scenario.RuleGroups ?? Array.Empty<MatchingRuleGroup>()).SelectMany(g => g.Rules ?? Array.Empty<MatchingRule>())
+                        .Concat((scenario.Variables ?? Array.Empty<ScenarioVariable>()).SelectMany(v => v.Filter ?? Array.Empty<MatchingRule>())))
                     {
                         rule.Path = rule.Path?.Trim();
                     }
-                    foreach (var variable in scenario.Variables ?? new ScenarioVariable[0])
+                    foreach (var variable in scenario.Variables ?? Array.Empty<ScenarioVariable>())
                     {
                         variable.PathInternal = variable.PathInternal?.Trim();
                         variable.PathAttribute = variable.PathAttribute?.Trim();

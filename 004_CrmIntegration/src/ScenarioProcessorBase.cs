@@ -129,13 +129,16 @@ namespace CrmIntegration
         /// Evaluates a template text passes times (at least once), so a result that is itself a template
         /// can be expanded.
         /// </summary>
-        private string Evaluate(string text, int passes, IValueManager valueManager)
+        protected string Evaluate(string text, int passes, IValueManager valueManager)
         {
             var result = text;
-            for (var pass = Math.Max(passes, 1); pass > 0; pass--)
+            passes = passes > 0 ? passes : 1;
+
+            while (passes-- > 0)
             {
                 result = _context.ExpressionEvaluator.ParseExpression(result, false, valueManager);
             }
+
             return result;
         }
 

@@ -20,6 +20,7 @@ namespace SolbeTor
         private static readonly string[] Operators = { "==", "!=", "||", ">", "+", "-", "?", ":" };
         private static readonly Regex FunctionName = new Regex(@"^[A-Za-z_][A-Za-z0-9_]*(\.[A-Za-z_][A-Za-z0-9_]*)*$");
         private static readonly Regex InstanceCall = new Regex(@"\G\.([A-Za-z_][A-Za-z0-9_]*)\(");
+        private static readonly string[][] Levels = { new[] { "||" }, new[] { "==", "!=" }, new[] { ">" }, new[] { "+", "-" } };
 
         public static Element Parse(string text, bool asExpression)
         {
@@ -126,8 +127,6 @@ namespace SolbeTor
                 var otherwise = Expression(context);
                 return new FunctionElement("?", new List<Element> { condition, new FunctionElement(":", new List<Element> { then, otherwise }) });
             }
-
-            private static readonly string[][] Levels = { new[] { "||" }, new[] { "==", "!=" }, new[] { ">" }, new[] { "+", "-" } };
 
             /// <summary>
             /// Left-associative operators of one binding level; deeper levels bind tighter.

@@ -119,6 +119,7 @@ namespace Backend.Tests
                 Wire.Event(59, 60, "48", rec.Append(("rec.ison.int", 0)).ToArray()) })));
 
             Db.WaitUntil(() => !string.IsNullOrWhiteSpace(Db.Scalar<string>("select transcription from recordings")), 60);
+            Assert.Equal("yes", Db.Scalar<string>("select transcription from recordings"));
         }
     }
 }

@@ -177,7 +177,7 @@ namespace Backend.Tests
         public void NoSqlScenariosSendFilterAndInsertCommands()
         {
             using var crm = new FakeCrm(r => new(404, ""));
-            var factory = crm.Factory(Template("", "", """
+            var template = Template("", "", """
                 <Scenario Type="NoSQLDatabase">
                   <Command DatabaseType="MongoDB" ConnectionString="mongodb://127.0.0.1:27017" Database="crm" Collection="contacts"
                            CommandType="Filter" Command="{ ^^phone^^ : ^^[Number]^^ }" />
@@ -196,7 +196,8 @@ namespace Backend.Tests
                   <Variables><Variable Name="Name">name</Variable></Variables>
                   <Outputs><Output Type="FirstName" Value="[Name]" /></Outputs>
                 </Scenario>
-                """), """, "Collection": "people" """);
+                """);
+            Pbx.Load($$"""{ "Parameters": { {{crm.Parameters(template)}}, "Collection": "people" } }""");
             var noSql = new RecordingNoSql();
             var builder = new ContainerBuilder();
             builder.RegisterModule<CrmIntegrationModule>();

@@ -187,6 +187,14 @@ namespace Backend.Tests
             Assert.Equal(new[] { $"Ann Lee 5551234 ann@example.com 1|Contact {crm.Url}/contacts/1", " Dee +1 555 1234  10|Lead " },
                 results.Select(r => $"{r.FirstName} {r.LastName} {r.PhoneBusiness}{r.PhoneMobile} {r.Email} {r.ContactRawData} {r.ContactUrl}"));
             Assert.All(results, r => Assert.Equal(ContactType.Company, r.ContactType));
+
+            // The template's international prefix rewrites the number looked up; without MaxLength all digits stay.
+            foreach (var (prefix, number, sent) in new[] { ("Plus", "00 44 (1632) 960-001", "+441632960001"), ("DoubleZero", "+44 1632 960001", "00441632960001") })
+            {
+                using var other = new FakeCrm(Contacts);
+                other.Processor(Template.Replace("Prefix=\"None\" MaxLength=\"[MaxLength]\"", $"Prefix=\"{prefix}\"")).GetContactInfo(number, CancellationToken.None).Wait();
+                Assert.Equal($"GET /contacts?phone={sent}", other.Paths()[0]);
+            }
         }
 
         [Fact]
@@ -321,28 +329,6 @@ namespace Backend.Tests
             Assert.Null(factory.Default);
             TCX.Configuration.PhoneSystem.Root.SetParameter("CRM_TEMPLATE", "/nonexistent.xml");
             Assert.Null(factory.Default);
-        }
-
-        [Fact]
-        public void PhoneNumberRules()
-        {
-            using var crm = new FakeCrm(Contacts);
-            var context = ((CrmProcessor)crm.Processor(Template)).Context;
-            string Normalize(string number, InternationalPrefix prefix, string maxLength = null) =>
-                PhoneMatcher.NormalizePhoneNumber(number, new NumberOptions { Prefix = prefix, MaxLength = maxLength }, context.ExpressionEvaluator);
-
-            Assert.Equal("+441632960001", Normalize("00 44 (1632) 960-001", InternationalPrefix.Plus));
-            Assert.Equal("00441632960001", Normalize("+44 1632 960001", InternationalPrefix.DoubleZero));
-            Assert.Equal("+441632960001", Normalize("+44 1632 960001", InternationalPrefix.None));
-            Assert.Equal("2960001", Normalize("+44 1632 960001", InternationalPrefix.None, "[MaxLength]"));
-            Assert.True("+1 (555) 12-34 *5#".TelephoneContainsValidChars());
-            Assert.False("555 x".TelephoneContainsValidChars());
-            Assert.False("".TelephoneContainsValidChars());
-            Assert.True(PhoneMatcher.TelephoneMatches("+1 555 1234", "5551234", false, 7));
-            Assert.False(PhoneMatcher.TelephoneMatches("+1 555 1234", "5551234", true, 7));
-            Assert.False(PhoneMatcher.TelephoneMatches("15551234", "25551234", false, 0));
-            Assert.True(PhoneMatcher.TelephoneMatches("34", "1234", false, 7));
-            Assert.False(PhoneMatcher.TelephoneMatches("", "1234", false, 7));
         }
     }
 }

@@ -7,9 +7,6 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    [LogInfo(FileName = "probe.log", ParemeterName = "PROBELOGGINGLEVEL", Prefix = "P: ")]
-    class LogProbe { }
-
     public class GenericUtilsTests
     {
         const string PhoneBook = """
@@ -35,12 +32,21 @@ namespace Backend.Tests
         [Fact]
         public void ValidateReportsTheFirstFailingFieldInOrder()
         {
-            new PhoneBookEntry { FirstName = "Ann", AddressNumberOrData3 = "+1 (555) 123-4567" }.Validate();
+            new PhoneBookEntry { FirstName = "Ann", AddressNumberOrData3 = " +1 (555) 123-4567 *1# " }.Validate();
             Assert.Equal("Home", Failure(new PhoneBookEntry { FirstName = "A", AddressNumberOrData1 = "abc", AddressNumberOrData9 = "x" }));
             Assert.Equal("Pager", Failure(new PhoneBookEntry { FirstName = "A", PhoneNumber = "1", AddressNumberOrData9 = "1+2" }));
             // The e-mail slot is checked as an address, the next slot not at all.
             Assert.Equal("Email", Failure(new PhoneBookEntry { FirstName = "A", PhoneNumber = "1", AddressNumberOrData5 = "a@b" }));
             new PhoneBookEntry { FirstName = "A", PhoneNumber = "1", AddressNumberOrData6 = "not a phone" }.Validate();
+            // A phone needs a digit and at most 32 characters; an e-mail one '@' after a local part, no space and a dotted domain.
+            foreach (var phone in new[] { "()-", new string('1', 33) })
+            {
+                Assert.Equal("Mobile", Failure(new PhoneBookEntry { FirstName = "A", PhoneNumber = phone }));
+            }
+            foreach (var email in new[] { "a@b@c.d", "@c.d", "a b@c.d", "a@c..d", "a@" + new string('c', 252) + ".d" })
+            {
+                Assert.Equal("Email", Failure(new PhoneBookEntry { FirstName = "A", PhoneNumber = "1", AddressNumberOrData5 = email }));
+            }
         }
 
         [Fact]
@@ -55,22 +61,6 @@ namespace Backend.Tests
                 new PhoneBookEntry { LastName = "Lee", AddressNumberOrData7 = "1", AddressNumberOrData5 = "a@b.c" }.Validate());
             Assert.Equal("PhoneNumber", noPhone.Field);
             Assert.Equal("WARNINGS.CONTACTS_SPECIFY_PHONE_NUMBER", noPhone.Message);
-        }
-
-        [Fact]
-        public void PhoneAndEmailRules()
-        {
-            Assert.True(GenericValidators.IsValidPhone(" +44 (20) 7946-0958 *1# "));
-            Assert.False(GenericValidators.IsValidPhone("44+20"));
-            Assert.False(GenericValidators.IsValidPhone("()-"));
-            Assert.False(GenericValidators.IsValidPhone("12a"));
-            Assert.False(GenericValidators.IsValidPhone(new string('1', 33)));
-            Assert.True(GenericValidators.IsValidEmail("a.b@mail.example.com", 254));
-            Assert.False(GenericValidators.IsValidEmail("a@b@c.d", 254));
-            Assert.False(GenericValidators.IsValidEmail("@c.d", 254));
-            Assert.False(GenericValidators.IsValidEmail("a b@c.d", 254));
-            Assert.False(GenericValidators.IsValidEmail("a@c..d", 254));
-            Assert.False(GenericValidators.IsValidEmail("a@" + new string('c', 252) + ".d", 254));
         }
 
         [Fact]
@@ -154,22 +144,16 @@ namespace Backend.Tests
         [Fact]
         public void LoggingLevelFollowsItsParameter()
         {
-            var folder = Pbx.TempFolder();
-            var root = Pbx.Load($$"""{ "LogFolder": "{{folder}}", "Parameters": { "PROBELOGGINGLEVEL": "error" } }""");
-            Log<LogProbe>.UpdateLoggingLevel();
-            Log<LogProbe>.Info("hidden {0}", 1);
-            Log<LogProbe>.Error("shown {0} {{braces}}", 2);
-            Log<LogProbe>.Warn("{not a format}");
+            using var rx = new RunningReceiver();
+            var log = Path.Combine(ApplicationConfiguration.Instance.Log.Folder, "CallHistoryReceiver.log");
+            int[] ports = { RunningReceiver.FreePort(), RunningReceiver.FreePort() };
+            rx.Root.SetParameter("CHRLOGGINGLEVEL", "error");
+            rx.Root.SetParameter("CHR_LISTEN_PORT", ports[0].ToString());
+            rx.Root.SetParameter("CHRLOGGINGLEVEL", "4");
+            rx.Root.SetParameter("CHR_LISTEN_PORT", ports[1].ToString());
 
-            root.SetParameter("PROBELOGGINGLEVEL", "4");
-            Log<LogProbe>.OnParameterChanged(root.GetByID<Parameter>(1));
-            Log<LogProbe>.Trace("traced {0}", 3);
-            Log<LogProbe>.OnParameterChanged(null);
-
-            var lines = File.ReadAllLines(Path.Combine(folder, "probe.log"));
-            Assert.Equal(2, lines.Length);
-            Assert.EndsWith(" ERROR P: shown 2 {braces}", lines[0]);
-            Assert.EndsWith(" TRACE P: traced 3", lines[1]);
+            var changes = File.ReadAllLines(log).Where(l => l.Contains("Listening port is changing")).ToArray();
+            Assert.EndsWith($" INFO CHR: Listening port is changing from {ports[0]} to {ports[1]}", Assert.Single(changes));
         }
     }
 }

@@ -32,11 +32,16 @@ namespace Backend.Tests
         public static void Reset() =>
             Execute("DROP SCHEMA public CASCADE; CREATE SCHEMA public;\n" + File.ReadAllText(RepoFile("002_CallHistoryReceiver/sql/schema.sql")));
 
-        public static void Execute(string sql)
+        /// <summary>Values are positional parameters ($1, $2, …); null is sent as NULL.</summary>
+        public static void Execute(string sql, params object[] values)
         {
             using var conn = new NpgsqlConnection(ConnectionString);
             conn.Open();
             using var cmd = new NpgsqlCommand(sql, conn);
+            foreach (var value in values)
+            {
+                cmd.Parameters.Add(new NpgsqlParameter { Value = value ?? DBNull.Value });
+            }
             cmd.ExecuteNonQuery();
         }
 

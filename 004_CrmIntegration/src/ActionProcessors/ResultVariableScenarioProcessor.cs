@@ -25,12 +25,7 @@ namespace CrmIntegration.ActionProcessors
                 Result = "";
                 return;
             }
-            var value = output.Value;
-            for (var pass = Math.Max(output.Passes, 1); pass > 0; pass--)
-            {
-                value = _context.ExpressionEvaluator.ParseExpression(value, false, valueManager);
-            }
-            Result = value;
+            Result = Evaluate(output.Value, output.Passes, valueManager);
         }
 
         protected override IValueManager ProcessValueManager(IValueManager valueManager, VariablesProvider variables)
