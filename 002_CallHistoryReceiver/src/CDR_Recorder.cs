@@ -176,7 +176,7 @@ namespace CallHistoryReceiver
                         }
                         break;
                     case "CDR_STRING":
-                        UpdateFormat(param.Value);
+                        ReadConfig();
                         break;
                     case "BILLINGROUNDUP":
                         this._roundToMinutes = param.Value == "1";
@@ -191,11 +191,10 @@ namespace CallHistoryReceiver
             string new_format = (!string.IsNullOrEmpty(prm)) ? prm : _default_cdr_format;
             if (_format_param != new_format) // update only if paramation was changed                                
             {
-                _format_param = new_format;
                 _fields.Clear();
                 // Split on '^' puts literal text at even indexes and field keys at odd ones; e.g.
                 // "Call ^callid^,^duration^" gives ["Call ", "callid", ",", "duration", ""].
-                _splitted_format = _format_param.Split('^');
+                _splitted_format = new_format.Split('^');
                 for (int i = 1; i < _splitted_format.Length; i += 2)
                 {
                     string k = _splitted_format[i];
@@ -208,6 +207,8 @@ namespace CallHistoryReceiver
                     else
                         _fields[k] = new FixedString {Name = m[0], Length = int.Parse(m[1])};
                 }
+                // Kept only once the whole template has parsed, so a failed one is parsed again.
+                _format_param = new_format;
             }
         }
 
@@ -233,15 +234,15 @@ namespace CallHistoryReceiver
                 return;
             }
 
-            CDR_fields fields = CollectData(call, _segm_list);
-            if (fields == null)
-            {
-                Log<CHReceiver>.Warn("[CDR] no data collected");
-                _writer.FlushAndClose();
-                return;
-            }
             try
             {
+                CDR_fields fields = CollectData(call, _segm_list);
+                if (fields == null)
+                {
+                    Log<CHReceiver>.Warn("[CDR] no data collected");
+                    _writer.FlushAndClose();
+                    return;
+                }
                 var sb = new StringBuilder();
                 for (int i = 0; i < _splitted_format.Length; ++i)
                 {

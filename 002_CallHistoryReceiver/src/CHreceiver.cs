@@ -188,10 +188,10 @@ namespace CallHistoryReceiver
                     #region port changed
                     var p = 0;
                     // A deleted port parameter only stops listening when its last value parses and
-                    // differs from the current port.
+                    // is the current port.
                     if (int.TryParse(parameter.Value, out p))
                     {
-                        if (p != _port)
+                        if (p == _port)
                         {
                             if (_listener != null)
                             {

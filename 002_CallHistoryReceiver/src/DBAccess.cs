@@ -43,7 +43,7 @@ namespace CallHistoryReceiver
                 if (rv == null || rv is DBNull)
                     val = null;
                 else
-                    val = rv as T;
+                    val = (T)rv;
             }
             catch (Exception e)
             {
@@ -465,9 +465,8 @@ namespace CallHistoryReceiver
             var cmlist = new Dictionary<string, DBLink>();
             foreach (var keyval in Params)
             {
-                // Every unsaved link is marked saved, even if its target still has key 0, in which
-                // case 0 is written.
-                if (keyval.Value is DBLink dbl && !dbl.Saved)
+                // An unsaved link whose target still has key 0 stays unsaved for a later pass.
+                if (keyval.Value is DBLink dbl && !dbl.Saved && dbl.Ref.PrimaryKey != 0)
                 {
                     dbl.Saved = true;
                     cmlist[keyval.Key] = dbl;
@@ -499,7 +498,9 @@ namespace CallHistoryReceiver
                 _first_pass = false;
                 var cmd = BuildInsertSQL();
                 Log<CHReceiver>.Trace("Executing SQL: {0}", cmd);
-                DbCommand dbcmd = (DbCommand)await db.CreateCommand(cmd);
+                using DbCommand dbcmd = (DbCommand)await db.CreateCommand(cmd);
+                if (dbcmd == null)
+                    return false;
                 // Zero means no command timeout.
                 dbcmd.CommandTimeout = 0;
                 int pn = 0;
@@ -528,7 +529,9 @@ namespace CallHistoryReceiver
                 if (cmd != null)
                 {
                     Log<CHReceiver>.Trace("Executing SQL: {0}", cmd);
-                    DbCommand dbcmd = (DbCommand)await db.CreateCommand(cmd);
+                    using DbCommand dbcmd = (DbCommand)await db.CreateCommand(cmd);
+                    if (dbcmd == null)
+                        return false;
                     dbcmd.CommandTimeout = 0;
                     await dbcmd.ExecuteNonQueryAsync();
                 }

@@ -44,8 +44,9 @@ namespace CallHistoryReceiver
     internal override void OnException()
     {
       Log<CHReceiver>.Trace("Listener.OnException()");
-      // With the socket cleared, later read notifications return early and no more connections are
-      // accepted.
+      // With the socket closed and cleared, later read notifications return early and no more
+      // connections are accepted.
+      _sock?.Close();
       _sock = null;
     }
   }

@@ -681,7 +681,7 @@ namespace CallHistoryReceiver
 
 				// Set DisplayName
 				if (string.IsNullOrEmpty(_mph.PartyName) || !bExternal)
-					_mph.PartyName = _rp._info?.PrivateDisplayName;
+					_mph.PartyName = _opponent._info?.DisplayName;
 
 				// Set DisplayName
 				if (_rp._info?.DisplayName == _rp._info?.PrivateDisplayName || string.IsNullOrEmpty(_mph.PartyName))

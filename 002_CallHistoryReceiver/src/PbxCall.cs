@@ -58,7 +58,8 @@ namespace CallHistoryReceiver
                     return;
                 }
             }
-            _events.Add(evt);
+            // Earlier than every queued event, so it goes first.
+            _events.Insert(0, evt);
         }
 
         // Gathering the facts from the events into generic segment streams
@@ -818,7 +819,6 @@ namespace CallHistoryReceiver
             _att_req._cs_to_continue._act = (_att_req._cs_to_continue._part_src == _att_req._replaced) ?
                 CallSegment.Action.ReplacedDst :
                 CallSegment.Action.ReplacedSrc;
-            _att_req._cs_to_continue._part_act = _att_req._joined;
             if (_att_req._joined == null)
             {
                 _att_req._joined = _routingPointFactory(evt, "joining.");
@@ -836,6 +836,7 @@ namespace CallHistoryReceiver
                     join_to._segments.Clear();
                 }
             }
+            _att_req._cs_to_continue._part_act = _att_req._joined;
             return true;
         }
 
@@ -900,10 +901,10 @@ namespace CallHistoryReceiver
                     else if (lastseg_team == null)
                     {
                         lastseg_team = FindLastSegment(pbx_call, party, JoinedCall.FindSegmentMask.Talking);
-                        // Only a talk still open (action Unknown) is marked replaced. The side not
-                        // replaced continues in a new talk with the team member, and the member's
-                        // recordings move to that talk.
-                        if (lastseg_team != null && lastseg_team._act == CallSegment.Action.None)
+                        // Only a talk still open (action Unknown) and replaced by a team member is
+                        // marked replaced. The side not replaced continues in a new talk with the
+                        // team member, and the member's recordings move to that talk.
+                        if (lastseg_team != null && lastseg_team._act == CallSegment.Action.None && teamMember != null)
                         {
                             RoutingPoint rp = lastseg_team._part_src;
                             lastseg_team._part_act = teamMember;

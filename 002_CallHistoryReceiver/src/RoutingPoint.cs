@@ -153,7 +153,6 @@ namespace CallHistoryReceiver
 
         public Target(CHEvent evt, string prefix, IPartyInfoFactory partyFactory) : base(evt, prefix, partyFactory)
         {
-            _info = partyFactory.GetParty(evt, prefix);
         }
 
         public Target(string orig, IPartyInfoFactory partyFactory) : base(partyFactory) { _originator = orig; }

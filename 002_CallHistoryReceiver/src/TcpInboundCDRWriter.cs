@@ -88,10 +88,13 @@ namespace CallHistoryReceiver
 			
 			// A new listener is started only when none is running or the address changed, so
 			// re-applying the same value keeps existing connections.
-			if (_listenerTask.IsCompleted || !newep.Equals(_listenAddress))
+			lock (_sync)
 			{
-				Disable();
-				StartListener(newep);
+				if (_listenerTask.IsCompleted || !newep.Equals(_listenAddress))
+				{
+					Disable();
+					StartListener(newep);
+				}
 			}
 		}
 

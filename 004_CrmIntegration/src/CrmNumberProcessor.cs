@@ -84,11 +84,8 @@ namespace CrmIntegration
                     {
                         if (UpdatePbe(pbe, contact))
                         {
+                            // The updated entry is already in newMatch from the copy above.
                             needReAttach = true;
-                            // The updated entry is already in newMatch from the copy above, so it
-                            // is added again here. The joined id list can therefore contain the
-                            // same hash twice.
-                            newMatch.Add(pbe);
                         }
                         contacts.Remove(contact);
                         processed = true;
@@ -162,7 +159,7 @@ namespace CrmIntegration
                 toAttach = (PhoneSystem.Root.GetParameterValue("PHONEBOOK_LAST_FIRST") == "1"
                     ? (newCnt.LastName + ", " + newCnt.FirstName)
                     : (newCnt.FirstName + " " + newCnt.LastName))
-                .Trim(',').Trim();
+                .Trim().Trim(',').Trim();
                 if (string.IsNullOrEmpty(toAttach))
                 {
                     toAttach = _processingTask.Number;

@@ -323,10 +323,10 @@ namespace CrmIntegration
                     }
                     if (retryConditionHeaderValue.Date.HasValue)
                     {
-                        // An absolute retry date becomes a wait time from now. A date already in
-                        // the past gives a negative value, which makes Task.Delay throw unless the
-                        // value is exactly -1 ms.
+                        // An absolute retry date becomes a wait time from now; a date already in
+                        // the past means no wait.
                         var delta = retryConditionHeaderValue.Date.Value.Subtract(DateTimeOffset.UtcNow);
+                        if (delta < TimeSpan.Zero) delta = TimeSpan.Zero;
                         Log.Warn($"429 TooManyRequests response received, waiting {delta.TotalMilliseconds} milliseconds and retrying");
                         await Task.Delay(delta, token);
                         continue;

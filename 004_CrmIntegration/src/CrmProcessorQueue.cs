@@ -49,9 +49,10 @@ namespace CrmIntegration
         internal async Task Stop()
         {
             _source.Complete();
-            // This awaits the buffer only, not the loop, so a batch that has already started may
-            // still be running when Stop returns.
             await _source.Completion;
+            // The loop is awaited too, so a batch that has already started has finished when Stop
+            // returns.
+            await _processNumbersTask;
         }
 
         internal NumberProcessorFunc Create(ProcessingTask processingTask, TCX.Configuration.DN dn, NumberProcessorFunc next)

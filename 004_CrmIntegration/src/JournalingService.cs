@@ -199,11 +199,10 @@ namespace CrmIntegration
             // journaling in the event handler.
             int.TryParse(_phoneSystem.GetParameterValue("PHONEBOOK_MIN_MATCH"), out _phoneBookMinMatch);
 
-            _callEndedEventSource.OnCallEnded += CallEndedEventSource_OnCallEnded;
-
-            // The block is created after the handler is attached, so an event arriving in between
-            // throws a null reference that the handler's catch logs.
+            // The block is created before the handler is attached, so every event finds it.
             _source = new BufferBlock<CallEndedArgs>(new DataflowBlockOptions { BoundedCapacity = JournalingServiceQueueCapacity });
+
+            _callEndedEventSource.OnCallEnded += CallEndedEventSource_OnCallEnded;
 
             _processCallsTask = ProcessCalls();
 

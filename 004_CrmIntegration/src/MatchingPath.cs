@@ -127,7 +127,7 @@ namespace CrmIntegration
         public object GetValue(string[] pathElements, string lookupValue = null)
         {
             var result = GetRepresentation(pathElements);
-            if (result != null && !string.IsNullOrEmpty(lookupValue))
+            if (result?.Properties != null && !string.IsNullOrEmpty(lookupValue))
             {
                 foreach (var kvp in result.Properties)
                 {

@@ -11,10 +11,10 @@ namespace CrmIntegration
     internal class PostgresqlDatabaseClient : SqlDatabaseClient
     {
         /// <summary>
-        /// Case-insensitive and unanchored, so a COPY followed anywhere later by TO or FROM
-        /// matches, even across statements in one string.
+        /// Case-insensitive and unanchored, so the word COPY followed anywhere later by the word TO or
+        /// FROM matches, even across lines and statements in one string.
         /// </summary>
-        private static readonly Regex CopyRegex = new Regex("COPY.+(TO|FROM)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        private static readonly Regex CopyRegex = new Regex(@"\bCOPY\b.+\b(TO|FROM)\b", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
         public PostgresqlDatabaseClient(string connectionString) : base(connectionString)
         {

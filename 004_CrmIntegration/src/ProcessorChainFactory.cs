@@ -142,9 +142,16 @@ namespace CrmIntegration
             if (final != removeFromProcessing)
             {
                 Log.Debug($"Add to processing. Number={number}, connection={connection.GetHashCode()}, state={connection.Status}");
-                // This runs after the lock has been released. Two legs with the same number
-                // arriving together can both reach it, and then the second Add throws.
-                _processingNumbers.Add(number, connections);
+                lock (_processingNumbers)
+                {
+                    // Another leg with the same number may have been registered since the check
+                    // above; this leg then joins it, as above.
+                    if (!_processingNumbers.TryAdd(number, connections))
+                    {
+                        _processingNumbers[number][connection.GetHashCode()] = connection;
+                        return null;
+                    }
+                }
                 return final;
             }
             return null;

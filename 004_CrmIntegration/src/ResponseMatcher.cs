@@ -125,16 +125,16 @@ namespace CrmIntegration
             {
                 if (currentLevel == pathElements.Length)
                 {
-                    if (Match(child.Value, rule))
+                    if (Match(child?.Value, rule))
                     {
                         result.Add(new MatchingPath(stack));
                     }
                 }
                 else
                 {
-                    // Stops at the first child without properties, so later children at this level
-                    // are not tried.
-                    if (child?.Properties == null) break;
+                    // A child without properties is skipped; later children at this level are
+                    // still tried.
+                    if (child?.Properties == null) continue;
                     var name = pathElements[currentLevel];
 
                     // "*" matches every property name at this level.

@@ -37,7 +37,7 @@ namespace CrmIntegration
             {
                 await conn.OpenAsync(token);
 
-                DbCommand command = conn.CreateCommand();
+                using DbCommand command = conn.CreateCommand();
                 command.CommandText = statement;
                 command.CommandType = CommandType.Text;
 

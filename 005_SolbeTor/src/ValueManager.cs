@@ -26,16 +26,18 @@ namespace SolbeTor
         public object GetByPath(params string[] path)
         {
             object result = null;
+            var atRoot = true;
 
             // An empty path skips the loop and returns null without error.
             foreach (string pathItem in path)
             {
                 bool found = false;
-                // A null result means no segment has been resolved yet, so the name is looked up
-                // in the providers.
-                if (result == null)
+                // The first segment is looked up in the providers, each later one in the value
+                // before it, even when that value is null.
+                if (atRoot)
                 {
                     result = ProcessFromRoot(pathItem, ref found);
+                    atRoot = false;
                 }
                 else
                 {

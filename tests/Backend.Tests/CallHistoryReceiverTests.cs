@@ -17,7 +17,10 @@ namespace Backend.Tests
         public void FinishedInternalCallIsStored()
         {
             using var rx = new RunningReceiver();
-            rx.Send(Wire.Frame(Wire.Call("11", "100", "101")));
+            // The target event arrives before the incoming call that it follows.
+            var events = Wire.Call("11", "100", "101");
+            (events[0], events[1]) = (events[1], events[0]);
+            rx.Send(Wire.Frame(events));
             Db.WaitUntil(() => Calls() == 1);
 
             Assert.Equal(new[] { "2024-01-01 10:00:00|2024-01-01 10:01:05|True|00:00:05|00:01:00|" },
@@ -36,12 +39,14 @@ namespace Backend.Tests
         public void UsersGetIncomingOutgoingAndMissedHistory()
         {
             using var rx = new RunningReceiver();
-            rx.Send(Wire.Frame(Wire.Call("12", "100", "101")), Wire.Frame(Wire.Call("13", "102", "101", answered: false)));
+            // The failed route presents the caller as "Carrie".
+            var failed = Wire.Event(56, 19, "13", Wire.Party("R13", 3, "101", 0, ("orig.party.id", "A13"), ("target.party.id", "B13"), ("ep.disp_name", "Carrie")));
+            rx.Send(Wire.Frame(Wire.Call("12", "100", "101")), Wire.Frame(Wire.Call("13", "102", "101", answered: false, extra: failed)));
             Db.WaitUntil(() => Calls() == 2);
 
             // CallType: 1 Missed, 2 Incoming, 3 Outgoing.
-            Assert.Equal(new[] { "100|3|101", "101|2|100", "101|1|102", "102|3|101" },
-                Db.Rows("select dnowner, calltype, party_dn from myphone_callhistory_v14 order by dnowner, calltype desc"));
+            Assert.Equal(new[] { "100|3|101|101", "101|2|100|100", "101|1|102|Carrie", "102|3|101|101" },
+                Db.Rows("select dnowner, calltype, party_dn, party_name from myphone_callhistory_v14 order by dnowner, calltype desc"));
         }
 
         [Fact]
@@ -138,6 +143,19 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void TalkTakenOverByARoutingPointIsAPickup()
+        {
+            using var rx = new RunningReceiver();
+            rx.Send(Wire.Frame(Wire.Call("33", "100", "101", extra: new[] {
+                Wire.Event(5, 30, "33", Wire.Party("R33", 3, "101", 0, ("replaced_by.party.id", "B33"), ("replaced_by.chid", "33"))) })));
+            Db.WaitUntil(() => Calls() == 1);
+
+            // Ringing, the talk up to the pickup, then the pickup's ringing to the end of the call.
+            Assert.Equal(new[] { "1|1", "2|2", "3|1" }, Db.Rows("select seq_order, type from cl_segments order by seq_order"));
+            Assert.Equal(new[] { "10:01:05" }, Db.Rows("select to_char(end_time, 'HH24:MI:SS') from cl_calls"));
+        }
+
+        [Fact]
         public void RecordingIsStoredWithItsParticipants()
         {
             using var rx = new RunningReceiver();
@@ -183,6 +201,10 @@ namespace Backend.Tests
 
             rx.Send(Wire.Frame(Wire.Call("20", "100", "101")));
             Db.WaitUntil(() => Calls() == 1);
+
+            // Deleting the port parameter stops listening.
+            rx.Root.DeleteParameter("CHR_LISTEN_PORT");
+            Assert.Throws<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient("127.0.0.1", rx.Port));
         }
 
         [Fact]

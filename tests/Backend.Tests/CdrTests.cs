@@ -54,6 +54,13 @@ namespace Backend.Tests
 
             Assert.Equal("100  |100|0.06|0.12|00:01:30\n", File.ReadAllText(Path.Combine(folder, "cdr-240101100000.1.log")));
             Assert.Equal("100  |100|0.06|0.09|00:01:30\n", File.ReadAllText(Path.Combine(folder, "cdr-240101100000.2.log")));
+
+            // A width that is no number turns the output off.
+            rx.Root.SetParameter("CDR_STRING", "^from-no_x^");
+            rx.Send(Wire.Frame(Wire.Call("50", "100", "101")));
+            Db.WaitUntil(() => Db.Scalar<int>("select count(*) from cl_calls") == 3);
+            Thread.Sleep(500);
+            Assert.Equal(2, Directory.GetFiles(folder).Length);
         }
 
         [Fact]

@@ -147,8 +147,13 @@ namespace Backend.Tests
             var processor = crm.Processor(Template("", "", string.Format(SqlLookup, "PostgreSQL")), $$""", "Connection": "{{Db.ConnectionString}}" """);
 
             Assert.Equal(new[] { "Pia G +15551234 20|Lead" }, Lookup(processor));
-            var copy = Assert.ThrowsAny<Exception>(() => processor.ExecuteScenarioByName("Raw", new Dictionary<string, object> { ["Sql"] = "COPY leads TO STDOUT" }).GetAwaiter().GetResult());
-            Assert.Equal("COPY TO/FROM statement is prohibited.", copy.Message);
+            // Also with COPY and its TO on separate lines; "copy" inside a name is no COPY.
+            foreach (var sql in new[] { "COPY leads TO STDOUT", "COPY leads\nTO STDOUT" })
+            {
+                var copy = Assert.ThrowsAny<Exception>(() => processor.ExecuteScenarioByName("Raw", new Dictionary<string, object> { ["Sql"] = sql }).GetAwaiter().GetResult());
+                Assert.Equal("COPY TO/FROM statement is prohibited.", copy.Message);
+            }
+            processor.ExecuteScenarioByName("Raw", new Dictionary<string, object> { ["Sql"] = "SELECT first_name AS copyright FROM leads" }).GetAwaiter().GetResult();
             Assert.IsType<MsSqlDatabaseClient>(new SqlClientFactory().CreateSQLDatabaseClient(SQLDatabaseType.MsSQL, ""));
         }
 

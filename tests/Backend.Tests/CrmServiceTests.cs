@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Autofac;
 using CallHistoryReceiver;
 using CrmIntegration;
@@ -102,8 +103,20 @@ namespace Backend.Tests
             {
                 var stored = root.GetByID<ActiveConnection>(leg.ID);
                 Assert.Equal("Ann Lee", stored["public_lookup_displayname_override"]);
-                Assert.Equal(new[] { entries[0].ID, entries[0].ID, entries[1].ID }, stored["public_company_pb_refs"].Split(',').Select(int.Parse));
+                Assert.Equal(new[] { entries[0].ID, entries[1].ID }, stored["public_company_pb_refs"].Split(',').Select(int.Parse));
             }
+        }
+
+        [Fact]
+        public void LegsOfOneNumberBuiltTogetherGetOneChain()
+        {
+            using var crm = new FakeCrm(CrmTests.Contacts);
+            var container = crm.Container(CrmTests.Template, more: """, "ExternalLines": [ { "Number": "10000" } ]""");
+            var chains = container.Resolve<ProcessorChainFactory>();
+            var legs = Enumerable.Range(0, 8).Select(_ => PhoneSystem.Root.AddConnection("10000", "5551234", true, ConnectionStatus.Connected)).ToArray();
+            using var start = new Barrier(legs.Length);
+            var built = legs.Select(leg => Task.Factory.StartNew(() => { start.SignalAndWait(); return chains.BuildProcessors(leg); }, TaskCreationOptions.LongRunning)).ToArray();
+            Assert.Single(built, t => t.Result != null);
         }
 
         [Fact]

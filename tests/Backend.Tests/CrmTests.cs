@@ -219,7 +219,7 @@ namespace Backend.Tests
         [Fact]
         public void LookupByEmailKeepsTheEqualAddress()
         {
-            using var crm = new FakeCrm(r => new(200, "{\"contacts\":[{\"firstName\":\"Bob\",\"email\":\"bob@example.com\"}," + AnnJson + "]}"));
+            using var crm = new FakeCrm(r => new(200, "{\"contacts\":[null,{\"firstName\":\"Bob\",\"email\":\"bob@example.com\"}," + AnnJson + "]}"));
             var result = Assert.Single(crm.Processor(Template).GetContactInfoByEmail("Ann@Example.com").Result);
 
             Assert.Equal(("Ann", "ann@example.com"), (result.FirstName, result.Email));
@@ -253,7 +253,8 @@ namespace Backend.Tests
         [Fact]
         public void TooManyRequestsIsRetriedAfterRetryAfter()
         {
-            var answers = new Queue<FakeCrm.Response>(new FakeCrm.Response[] { new(429, "", RetryAfter: "1"), new(200, "ok", "text/plain"), new(429, "") });
+            var answers = new Queue<FakeCrm.Response>(new FakeCrm.Response[] { new(429, "", RetryAfter: "1"), new(200, "ok", "text/plain"),
+                new(429, "", RetryAfter: DateTime.UtcNow.AddMinutes(-1).ToString("R")), new(200, "ok", "text/plain"), new(429, "") });
             using var crm = new FakeCrm(r => { lock (answers) return answers.Dequeue(); });
             var processor = (CrmProcessor)crm.Processor(Template);
             var parameters = new Dictionary<string, object> { ["Text"] = "x" };
@@ -262,6 +263,9 @@ namespace Backend.Tests
             Assert.True(processor.ExecuteScenarioWithRetries("Echo", parameters, CancellationToken.None).Result);
             Assert.True(watch.Elapsed.TotalSeconds >= 0.9);
             Assert.Equal(2, crm.Requests.Count);
+            // A Retry-After date already past is retried at once.
+            Assert.True(processor.ExecuteScenarioWithRetries("Echo", parameters, CancellationToken.None).Result);
+            Assert.Equal(4, crm.Requests.Count);
             // Without Retry-After there is no retry.
             Assert.ThrowsAny<Exception>(() => processor.ExecuteScenarioWithRetries("Echo", parameters, CancellationToken.None).GetAwaiter().GetResult());
         }

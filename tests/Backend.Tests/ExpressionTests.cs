@@ -51,6 +51,8 @@ namespace Backend.Tests
         {
             Assert.Equal("Hello John Doe!", Eval("Hello [FirstName] [LastName]!"));
             Assert.Equal("Ann", Eval("[Contact.FirstName]"));
+            // A name after a null value is not looked up among the top-level values.
+            Assert.ThrowsAny<Exception>(() => Eval("[Nothing.FirstName]"));
             Assert.Equal("https://crm.example.com/api?phone=+4930123&x=a:b", Eval("https://crm.example.com/api?phone=[Number]&x=a:b"));
             Assert.Equal("{\"q\":\"+4930123\",\"n\":5,\"f\":\"John\"}", Eval("{\"q\":\"[Number]\",\"n\":[Count],\"f\":\"[ FirstName ]\"}"));
             Assert.Equal("Contact/Lead a]b ", Eval("Contact/Lead a]b [Nothing][]"));

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using GenericUtilsNet;
 using TCX.Configuration;
 using Xunit;
@@ -91,6 +92,18 @@ namespace Backend.Tests
 
                 root.DeletePhoneBookEntry(ann.ID);
                 Assert.Equal(new[] { carl.ID }, PhonebookEntrySearch.SearchByCrmData("https://crm/1"));
+
+                // Contacts changed and searched on several threads at once.
+                Task.WaitAll(Enumerable.Range(0, 4).Select(i => Task.Factory.StartNew(() =>
+                {
+                    var entry = root.GetTenant().CreatePhoneBookEntry();
+                    for (var n = 0; n < 300; n++)
+                    {
+                        entry.AddressNumberOrData5 = $"t{i}.{n}@example.com";
+                        entry.Save();
+                        Assert.Equal(new[] { entry.ID }, PhonebookEntrySearch.SearchByEmail(entry.AddressNumberOrData5));
+                    }
+                }, TaskCreationOptions.LongRunning)).ToArray());
             }
             finally
             {

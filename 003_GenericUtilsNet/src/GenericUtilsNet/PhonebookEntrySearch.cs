@@ -66,20 +66,22 @@ namespace GenericUtilsNet
         /// </summary>
         public static void Release()
         {
-            if (!_inited)
+            lock (typeof(PhonebookEntrySearch))
             {
-                return;
+                if (!_inited)
+                {
+                    return;
+                }
+
+                PhoneSystem.Root.Inserted -= Root_Updated;
+                PhoneSystem.Root.Updated -= Root_Updated;
+                PhoneSystem.Root.Deleted -= Root_Deleted;
+
+                _emailToPbe.Clear();
+                _crmToPbe.Clear();
+                _chages.Clear();
+                _inited = false;
             }
-          
-            PhoneSystem.Root.Inserted -= Root_Updated;
-            PhoneSystem.Root.Updated -= Root_Updated;
-            PhoneSystem.Root.Deleted -= Root_Deleted;
-
-            _emailToPbe.Clear();
-            _crmToPbe.Clear();
-            _chages.Clear();
-            _inited = false;
-
         }
 
         private static void Root_Deleted(object sender, NotificationEventArgs e)
@@ -180,27 +182,34 @@ namespace GenericUtilsNet
 
         public static IEnumerable<int> SearchByEmail(string email)
         {
-            // Pending notifications are applied first so results reflect the latest updates.
-            ApplyChanges();
-
-            if (!_emailToPbe.TryGetValue(email.ToLowerInvariant(), out var valid))
+            // The index is read and changed under the same lock as Init and Release.
+            lock (typeof(PhonebookEntrySearch))
             {
-                return Enumerable.Empty<int>();
+                // Pending notifications are applied first so results reflect the latest updates.
+                ApplyChanges();
+
+                if (!_emailToPbe.TryGetValue(email.ToLowerInvariant(), out var valid))
+                {
+                    return Enumerable.Empty<int>();
+                }
+                // Returns a copy so callers are unaffected by later index changes.
+                return valid.ToArray();
             }
-            // Returns a copy so callers are unaffected by later index changes.
-            return valid.ToArray();
         }
 
         public static IEnumerable<int> SearchByCrmData(string crmData)
         {
-            ApplyChanges();
-
-            // Exact, case-sensitive match against the stored CRM data.
-            if (!_crmToPbe.TryGetValue(crmData, out var valid))
+            lock (typeof(PhonebookEntrySearch))
             {
-                return Enumerable.Empty<int>();
+                ApplyChanges();
+
+                // Exact, case-sensitive match against the stored CRM data.
+                if (!_crmToPbe.TryGetValue(crmData, out var valid))
+                {
+                    return Enumerable.Empty<int>();
+                }
+                return valid.ToArray();
             }
-            return valid.ToArray();
         }
     }
 }

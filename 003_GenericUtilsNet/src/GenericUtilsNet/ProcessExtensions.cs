@@ -23,7 +23,9 @@ namespace GenericUtilsNet
                 else if(cancellationToken != default)
                 {
                     // A default token is skipped because it can never be cancelled.
-                    cancellationToken.Register(() => tcs.TrySetCanceled());
+                    // The registration is released once the wait ends either way.
+                    var registration = cancellationToken.Register(() => tcs.TrySetCanceled());
+                    tcs.Task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
                 }
             }
             catch

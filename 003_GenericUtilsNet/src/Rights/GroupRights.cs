@@ -219,15 +219,14 @@ namespace Rights
             var rolesDescription = grp.GetRoleDescription(this.Name);
             // The serialized text is compared exactly. This relies on the stored description also
             // being saved without formatting.
+            // Only this role's description is replaced; the group's other roles stay.
             if(!roleXmlString.Equals(rolesDescription))
-                    grp.Roles = new[]
-                    {
+                    grp.Roles = grp.Roles.Where(x => x.Name != Name).Append(
                         new RoleDescription
                         {
                             Name = Name,
                             RightsData = roleXmlString
-                        }
-                    };
+                        }).ToArray();
 
             NeedsUpdate = false;
         }
