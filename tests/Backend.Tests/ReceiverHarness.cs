@@ -30,7 +30,7 @@ namespace Backend.Tests
         }
 
         public static void Reset() =>
-            Execute("DROP SCHEMA public CASCADE; CREATE SCHEMA public;\n" + File.ReadAllText(RepoFile("002_CallHistoryReceiver/sql/schema.sql")));
+            Execute("DROP SCHEMA public CASCADE; CREATE SCHEMA public;\n" + File.ReadAllText(RepoFile("CallHistoryReceiver/sql/schema.sql")));
 
         /// <summary>Values are positional parameters ($1, $2, …); null is sent as NULL.</summary>
         public static void Execute(string sql, params object[] values)
