@@ -1,5 +1,3 @@
-#pragma warning disable 11001
-
 namespace CallHistoryReceiver
 {
 	/// <summary>
@@ -7,5 +5,3 @@ namespace CallHistoryReceiver
 	/// </summary>
 	public delegate ICallFlowParser CFPFactory(string db_conx_str);
 }
-
-#pragma warning restore 11001

@@ -281,7 +281,7 @@ namespace CallHistoryReceiver
             var jr = FindJoinedFor( receptor );
             var jd = FindJoinedFor( donor );
 
-            if ( ( object )jr == ( object )jd ) return;
+            if ( jr == jd ) return;
 
             if ( jr == null )
             {

@@ -144,9 +144,9 @@ namespace CallHistoryReceiver
         /// </summary>
         public void ReplaceParticipant( Participant who, Participant replacement )
         {
-            if ( ( object )_part_src == ( object )who ) _part_src = replacement;
-            if ( ( object )_part_dst == ( object )who ) _part_dst = replacement;
-            if ( ( object )_part_act == ( object )who ) _part_act = replacement;
+            if ( _part_src == who ) _part_src = replacement;
+            if ( _part_dst == who ) _part_dst = replacement;
+            if ( _part_act == who ) _part_act = replacement;
         }
 
         /// <summary>

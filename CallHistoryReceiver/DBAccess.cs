@@ -197,8 +197,7 @@ namespace CallHistoryReceiver
         public async Task BeginTransaction()
         {
             if (!await EnsureIsOpen()) return;
-            var x = await _db_conn.BeginTransactionAsync();
-            _curr_transact = x;
+            _curr_transact = await _db_conn.BeginTransactionAsync();
         }
 
         /// <summary>
@@ -498,7 +497,7 @@ namespace CallHistoryReceiver
                 _first_pass = false;
                 var cmd = BuildInsertSQL();
                 Log<CHReceiver>.Trace("Executing SQL: {0}", cmd);
-                using DbCommand dbcmd = (DbCommand)await db.CreateCommand(cmd);
+                using DbCommand dbcmd = await db.CreateCommand(cmd);
                 if (dbcmd == null)
                     return false;
                 // Zero means no command timeout.
@@ -529,7 +528,7 @@ namespace CallHistoryReceiver
                 if (cmd != null)
                 {
                     Log<CHReceiver>.Trace("Executing SQL: {0}", cmd);
-                    using DbCommand dbcmd = (DbCommand)await db.CreateCommand(cmd);
+                    using DbCommand dbcmd = await db.CreateCommand(cmd);
                     if (dbcmd == null)
                         return false;
                     dbcmd.CommandTimeout = 0;

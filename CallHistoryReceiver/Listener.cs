@@ -18,7 +18,7 @@ namespace CallHistoryReceiver
       _sock.Blocking = false;
       if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
       {
-        _sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+        _sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
       }
       _sock.Bind(ip_ep);
       // Up to 5 connections can wait to be accepted.

@@ -110,7 +110,7 @@ namespace CallHistoryReceiver
 			Params["party_callerid"] = DBValue.From(PartyCallerId, 255);
 
 			// Via and divert columns are written only when their DN type was set, since the
-			// constructor starts them at NotApplicable.
+			// constructor starts them at None.
 			if (Via_DNType != DNType.None)
 			{
 				Params["via_role"] = DBValue.From((long)Via_Role);
@@ -217,7 +217,7 @@ namespace CallHistoryReceiver
 				}
 				// _part_dst is dereferenced here without a null check, so every segment must carry
 				// a destination.
-				if (segm._part_dst._info.DNType == EndpointType.GroupRA || segm._part_dst._info.DNType == EndpointType.GroupRA)
+				if (segm._part_dst._info.DNType == EndpointType.GroupRA)
 				{
 					is_ring_grp = true;
 					// A ring group segment that was neither connected nor picked up gives every

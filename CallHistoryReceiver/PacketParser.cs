@@ -146,12 +146,12 @@ namespace CallHistoryReceiver
             {
                 case 4:
                     {
-                        value = (ulong)((((int)(firstByte)) & 0x1f) * 256 + buffer[pos++]);
+                        value = (ulong)((firstByte & 0x1f) * 256 + buffer[pos++]);
                         break;
                     }
                 case 5:
                     {
-                        value = (ulong)((((int)(firstByte)) & 0x1f) * 0x1000000 + buffer[pos] * 0x10000 + buffer[pos + 1] * 256 + buffer[pos + 2]);
+                        value = (ulong)((firstByte & 0x1f) * 0x1000000 + buffer[pos] * 0x10000 + buffer[pos + 1] * 256 + buffer[pos + 2]);
                         pos += 3;
                         break;
                     }

@@ -46,7 +46,7 @@ namespace CallHistoryReceiver
             ulong iv = 0;
             if (evt.GetIntParam(prefix + "party.type", out iv))
             {
-                PartyType = (ePartyType)(int)iv;
+                PartyType = (ePartyType)iv;
             }
             else
             {
@@ -55,7 +55,7 @@ namespace CallHistoryReceiver
             DN = evt.GetStringParam(prefix + "ep.dn");
             if (evt.GetIntParam(prefix + "ep.dn.type", out iv))
             {
-                DNType = (global::CallHistory.EndpointType)(int)iv;
+                DNType = (global::CallHistory.EndpointType)iv;
             }
             else
             {
@@ -66,7 +66,7 @@ namespace CallHistoryReceiver
             CallerNumber = evt.GetStringParam(prefix + "ep.name");
             if (evt.GetIntParam(prefix + "ep.failed", out iv))
             {
-                Failure = (FailCode)(int)iv;
+                Failure = (FailCode)iv;
             }
         }
 

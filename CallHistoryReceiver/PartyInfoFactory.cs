@@ -7,7 +7,7 @@ namespace CallHistoryReceiver
     delegate PartyInfo PartyFactory(CHEvent evt, string prefix);
     delegate PbxCall PbxFactory(string pbx_chid, JoinedCall jc);
     delegate RoutingPoint RoutingFactory(CHEvent evt, string prefix);
-    delegate Target TarFactory(CHEvent evt, string prefix);
+    delegate Target TargetFactory(CHEvent evt, string prefix);
 }
 
 namespace CallHistoryReceiver.Autofac.Factory

@@ -16,7 +16,7 @@ namespace CallHistoryReceiver
     {
         private string _pbx_chid;
         private AttnTransfReq _att_req;
-        private readonly TarFactory _targetFactory;
+        private readonly TargetFactory _targetFactory;
         private readonly Func<string, Target> _targetPrefixFactory;
         private readonly RoutingFactory _routingPointFactory;
 
@@ -30,7 +30,7 @@ namespace CallHistoryReceiver
         internal Dictionary<string, Recording> _recordings = new Dictionary<string, Recording>();
 
         public PbxCall(string pbx_chid, JoinedCall jc,
-            TarFactory targetFactory,
+            TargetFactory targetFactory,
             Func<string, Target> targetPrefixFactory,
             RoutingFactory routingPointFactory)
         {
@@ -284,8 +284,7 @@ namespace CallHistoryReceiver
                     if (lastSegment?._part_dst == forwardedTarget)
                     {
                         // Action values are offset by the failure or cause code. For example,
-                        // FailedFwdFrom plus code 3 gives the action three values above
-                        // FailedFwdFrom.
+                        // Failed plus code 3 gives the action three values above Failed.
                         lastSegment._act = CallSegment.Action.Failed + (int)fwdTarget._fail_code;
                         lastSegment._ended_at = evt.Timestamp;
                     }
@@ -901,7 +900,7 @@ namespace CallHistoryReceiver
                     else if (lastseg_team == null)
                     {
                         lastseg_team = FindLastSegment(pbx_call, party, JoinedCall.FindSegmentMask.Talking);
-                        // Only a talk still open (action Unknown) and replaced by a team member is
+                        // Only a talk still open (action None) and replaced by a team member is
                         // marked replaced. The side not replaced continues in a new talk with the
                         // team member, and the member's recordings move to that talk.
                         if (lastseg_team != null && lastseg_team._act == CallSegment.Action.None && teamMember != null)
@@ -1346,8 +1345,7 @@ namespace CallHistoryReceiver
                             call_type = 2;
                         }
                         cmd.Parameters.AddWithValue("call_type", call_type);
-                        var obj = await cmd.ExecuteScalarAsync();
-                        id = (int)obj;
+                        id = (int)await cmd.ExecuteScalarAsync();
                         if (src != null)
                         {
                             string dispName = src.DisplayName ?? "";

@@ -49,9 +49,9 @@ namespace CallHistoryReceiver
                     }
 
                     size_buffer = new byte[4];
-                    int misread = _sock.Receive(size_buffer, SocketFlags.Peek);
-                    Log<CHReceiver>.Trace("_sock.Receive == {0}", misread);
-                    if (misread < 4)
+                    int peeked = _sock.Receive(size_buffer, SocketFlags.Peek);
+                    Log<CHReceiver>.Trace("_sock.Receive == {0}", peeked);
+                    if (peeked < 4)
                     {
                         return;
                     }

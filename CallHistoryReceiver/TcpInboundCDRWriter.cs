@@ -122,7 +122,7 @@ namespace CallHistoryReceiver
 				Name = "InboundTCP@" + listener.LocalEndpoint.ToString();
 				Log<CHReceiver>.Info("[CDR] starts listening for {0}", Name);
 
-				listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+				listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 				
 				listener.Start();
 				while (! token.IsCancellationRequested)

@@ -146,8 +146,7 @@ namespace CallHistoryReceiver
 					}
 					catch (Exception x)
 					{
-						var ex = x;
-						Log<CHReceiver>.Warn(ex.Message);
+						Log<CHReceiver>.Warn(x.Message);
 						// Waits 10 seconds before retrying a failed connect; cancellation during
 						// the wait ends the task through the outer catch.
 						await Task.Delay(TimeSpan.FromSeconds(10), token);

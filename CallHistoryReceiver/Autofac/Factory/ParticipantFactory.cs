@@ -5,7 +5,7 @@ namespace CallHistoryReceiver.Autofac.Factory
 {
     internal class ParticipantFactory : IParticipantFactory
     {
-        private readonly CreateParticipantByPartyInfo _fRoute;
+        private readonly CreateParticipantByPartyInfo _partyInfoPart;
         private readonly CreateParticipantByRoute _routePart;
         private readonly CreateParticipantByEvent _eventPart;
         private readonly Func<IPartyInfoFactory> _partyInfoFactory;
@@ -13,10 +13,10 @@ namespace CallHistoryReceiver.Autofac.Factory
         /// <summary>
         /// A Func of the factory is taken so a new party info factory is resolved per participant.
         /// </summary>
-        public ParticipantFactory(Func<IPartyInfoFactory> partyInfoFactory, CreateParticipantByPartyInfo fPart, CreateParticipantByEvent eventPart, CreateParticipantByRoute routePart)
+        public ParticipantFactory(Func<IPartyInfoFactory> partyInfoFactory, CreateParticipantByPartyInfo partyInfoPart, CreateParticipantByEvent eventPart, CreateParticipantByRoute routePart)
         {
             this._partyInfoFactory = partyInfoFactory;
-            this._fRoute = fPart;
+            this._partyInfoPart = partyInfoPart;
             this._routePart = routePart;
             this._eventPart = eventPart;
         }
@@ -27,7 +27,7 @@ namespace CallHistoryReceiver.Autofac.Factory
         /// </summary>
         public Participant GetParticipant()
         {
-            return this._fRoute.Invoke(this._partyInfoFactory.Invoke());
+            return this._partyInfoPart.Invoke(this._partyInfoFactory.Invoke());
         }
 
         public Participant GetParticipant(Route route)
