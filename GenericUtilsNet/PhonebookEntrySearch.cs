@@ -13,7 +13,7 @@ namespace GenericUtilsNet
     {
         private static readonly Dictionary<string, HashSet<int>> _emailToPbe = new();
         private static readonly Dictionary<string, HashSet<int>> _crmToPbe = new();
-        private static readonly HashSet<int> _chages = new();
+        private static readonly HashSet<int> _changes = new();
         private static bool _inited = false;
 
 
@@ -79,7 +79,7 @@ namespace GenericUtilsNet
 
                 _emailToPbe.Clear();
                 _crmToPbe.Clear();
-                _chages.Clear();
+                _changes.Clear();
                 _inited = false;
             }
         }
@@ -90,9 +90,9 @@ namespace GenericUtilsNet
             {
                 // Notifications may arrive on other threads, so only the ID set is touched under
                 // its lock.
-                lock(_chages)
+                lock(_changes)
                 {
-                    _chages.Add(e.RecID);
+                    _changes.Add(e.RecID);
                 }
             }
         }
@@ -101,9 +101,9 @@ namespace GenericUtilsNet
         {
             if (e.ConfObject is PhoneBookEntry)
             {
-                lock (_chages)
+                lock (_changes)
                 {
-                    _chages.Add(e.RecID);
+                    _changes.Add(e.RecID);
                 }
             }
         }
@@ -115,12 +115,12 @@ namespace GenericUtilsNet
         private static void ApplyChanges()
         {
             HashSet<int> changes;
-            lock (_chages)
+            lock (_changes)
             {
                 // Copying and clearing under the lock lets notifications keep arriving while the
                 // copy is processed.
-                changes = new HashSet<int>(_chages);
-                _chages.Clear();
+                changes = new HashSet<int>(_changes);
+                _changes.Clear();
             }
 
             foreach (var id in changes)
