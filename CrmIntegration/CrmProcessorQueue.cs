@@ -11,14 +11,14 @@ namespace CrmIntegration
     class CrmProcessorQueue
     {
         const int CrmProcessorQueueCapacity = 256;
-        readonly ICrmProcessorFactory _crmProcessor;
+        readonly ICrmProcessorFactory _crmProcessorFactory;
 
         readonly BufferBlock<Func<Task>> _source;
         readonly Task _processNumbersTask;
 
-        public CrmProcessorQueue(ICrmProcessorFactory crmProcessor)
+        public CrmProcessorQueue(ICrmProcessorFactory crmProcessorFactory)
         {
-            _crmProcessor = crmProcessor;
+            _crmProcessorFactory = crmProcessorFactory;
 
             _source = new BufferBlock<Func<Task>>(new DataflowBlockOptions
             {
@@ -39,7 +39,7 @@ namespace CrmIntegration
                 {
                     // The limit is read again for each batch, so a change to the template applies
                     // from the next batch. If it is missing, the limit is 2.
-                    var maxConcurrency = _crmProcessor.Default?.Template?.ConnectionOptions?.MaxCouncurrentRequests ?? 2;
+                    var maxConcurrency = _crmProcessorFactory.Default?.Template?.ConnectionOptions?.MaxCouncurrentRequests ?? 2;
                     Log.Info("CRM: maxConcurrency={0}", maxConcurrency);
                     await Util.RunWithMaxDegreeOfConcurrency(maxConcurrency, items);
                 }
@@ -57,7 +57,7 @@ namespace CrmIntegration
 
         internal NumberProcessorFunc Create(ProcessingTask processingTask, TCX.Configuration.DN dn, NumberProcessorFunc next)
         {
-            var processorWrapper = _crmProcessor.Default;
+            var processorWrapper = _crmProcessorFactory.Default;
             if (processorWrapper?.Processor != null)
             {
                 // Post never blocks. When 256 jobs are waiting, or after Stop, the job is dropped

@@ -10,13 +10,13 @@ namespace CrmIntegration
         private readonly ProcessingContext _context;
         private readonly Func<NoAuthHttpClientProvider> _noAuthFactory;
         private readonly Func<ProcessingContext, ProtocolAuthentication, BasicAuthHttpClientProvider> _basicAuthFactory;
-        private readonly Func<ProcessingContext, ProtocolAuthentication, ScenarioAuthHttpClientProvider> _scenarionAuthFactory;
+        private readonly Func<ProcessingContext, ProtocolAuthentication, ScenarioAuthHttpClientProvider> _scenarioAuthFactory;
 
         public HttpClientProviderFactory(ProcessingContext context, Func<NoAuthHttpClientProvider> noAuthFactory, Func<ProcessingContext, ProtocolAuthentication, BasicAuthHttpClientProvider> basicAuthFactory, Func<ProcessingContext, ProtocolAuthentication, ScenarioAuthHttpClientProvider> scenarioAuthFactory)
         {
             _noAuthFactory = noAuthFactory;
             _basicAuthFactory = basicAuthFactory;
-            _scenarionAuthFactory = scenarioAuthFactory;
+            _scenarioAuthFactory = scenarioAuthFactory;
             _context = context;
         }
 
@@ -33,7 +33,7 @@ namespace CrmIntegration
                     return _basicAuthFactory(_context, _context.Template.Authentication);
 
                 case AuthenticationType.Scenario:
-                    return _scenarionAuthFactory(_context, _context.Template.Authentication);
+                    return _scenarioAuthFactory(_context, _context.Template.Authentication);
                 default:
                     // Any type other than No, Basic or Scenario throws here rather than falling
                     // back to no authentication.

@@ -89,7 +89,7 @@ namespace CrmIntegration
                             {
                                 Log.Debug($"CRM: Call Journaling event received, searching for number '{item.PartyCallerId}' in Phonixa Contacts.");
 
-                                var contact = (PhoneBookEntry)null;
+                                PhoneBookEntry contact = null;
 
                                 // Read again for every call, so a changed setting applies without
                                 // a restart; int.Parse throws if the value is not numeric.

@@ -138,7 +138,7 @@ namespace CrmIntegration
                 }
             }
 
-            return result == null ? result : (object)result.Value;
+            return result?.Value;
         }
     }
 }

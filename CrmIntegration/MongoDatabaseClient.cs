@@ -22,8 +22,8 @@ namespace CrmIntegration
         /// </summary>
         protected override async Task<string> FilterToJson(string command, string database, string collection, CancellationToken token)
         {
-            IMongoCollection<BsonDocument> connection = new MongoClient(this.ConnectionString).GetDatabase(database).GetCollection<BsonDocument>(collection);
-            IAsyncCursor<BsonDocument> cursor = await connection.FindAsync(command, null, token);
+            IMongoCollection<BsonDocument> mongoCollection = new MongoClient(this.ConnectionString).GetDatabase(database).GetCollection<BsonDocument>(collection);
+            IAsyncCursor<BsonDocument> cursor = await mongoCollection.FindAsync(command, null, token);
             using (cursor)
                 return (await cursor.ToListAsync(token)).ToJson(new JsonWriterSettings
                 {
@@ -33,10 +33,10 @@ namespace CrmIntegration
 
         protected override async Task<string> InsertJsonObject(string insertData, string database, string collection, CancellationToken token)
         {
-            IMongoCollection<BsonDocument> conection = new MongoClient(this.ConnectionString).GetDatabase(database).GetCollection<BsonDocument>(collection);
+            IMongoCollection<BsonDocument> mongoCollection = new MongoClient(this.ConnectionString).GetDatabase(database).GetCollection<BsonDocument>(collection);
             BsonDocument jsonObject = BsonDocument.Parse(insertData);
 
-            await conection.InsertOneAsync(jsonObject, null, token);
+            await mongoCollection.InsertOneAsync(jsonObject, null, token);
 
             // Returns the inserted document in strict JSON, including any _id the driver assigned
             // during the insert.

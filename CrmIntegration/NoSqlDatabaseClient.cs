@@ -25,7 +25,7 @@ namespace CrmIntegration
             return await InsertJsonObject(commandData, database, collection, token);
         }
 
-        protected abstract Task<string> FilterToJson(string command, string database, string colection, CancellationToken token);
+        protected abstract Task<string> FilterToJson(string command, string database, string collection, CancellationToken token);
 
         protected abstract Task<string> InsertJsonObject(string insertCommandData, string database, string collection, CancellationToken token);
     }

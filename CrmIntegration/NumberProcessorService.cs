@@ -137,13 +137,12 @@ namespace CrmIntegration
             // A null invocation means no lookup processors apply to this connection.
             if (invocation != null)
             {
-                var phones = Enumerable.Empty<PhoneBookEntry>();
                 string localMatches = connection["public_company_pb_refs"];
                 Log.Info(@"CRM ProcessActiveConnections(). Attached entries to connection: {0}", localMatches);
                 // Splits on commas and drops empty entries, so an empty string gives no entries;
                 // int.Parse throws on a non-numeric entry, and that is caught in Root_Updated.
                 // Lazy, so it is evaluated inside the invocation.
-                phones = localMatches.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(x => PhoneSystem.Root.GetByID<PhoneBookEntry>(int.Parse(x))).Where(x => x != null);
+                var phones = localMatches.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(x => PhoneSystem.Root.GetByID<PhoneBookEntry>(int.Parse(x))).Where(x => x != null);
                 Log.Debug(string.Format(@"CRM: LocalMatches={0}. Number={1}, connection={2}, state={3}", localMatches, num, connection.GetHashCode(), connection.Status));
                 // false is passed as the first argument of the invocation; its meaning is not
                 // visible here.

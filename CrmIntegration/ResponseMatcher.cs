@@ -32,10 +32,7 @@ namespace CrmIntegration
             var firstMatched = FindMatching(obj, rules[0]);
 
             var restMatchings = rules.Skip(1).ToArray();
-            List<MatchingPath> findMatchings;
-            var finalMatchedPath = FindRestMatchings(firstMatched, restMatchings, out findMatchings);
-
-            return finalMatchedPath;
+            return FindRestMatchings(firstMatched, restMatchings, out _);
         }
 
         /// <summary>
@@ -50,9 +47,7 @@ namespace CrmIntegration
             FindRestMatchings(firstMatched, new[] { rules[0] }, out var firstRuleMatchings);
 
             var restMatchings = rules.Skip(1).ToArray();
-            var result = FindRestMatchings(firstRuleMatchings, restMatchings, out _);
-
-            return result;
+            return FindRestMatchings(firstRuleMatchings, restMatchings, out _);
         }
 
         /// <summary>
