@@ -27,15 +27,15 @@ namespace SolbeTor
         {
             switch (element)
             {
-                case StringElement stringElement: return ProcessInt(stringElement, isFunctionArgument);
-                case ConcatElement concatElement: return ProcessInt(concatElement, valueManager, isFunctionArgument);
-                case CodeElement codeElement: return ProcessInt(codeElement, valueManager);
-                case FunctionElement functionElement: return ProcessInt(functionElement, valueManager);
+                case StringElement stringElement: return ProcessElement(stringElement, isFunctionArgument);
+                case ConcatElement concatElement: return ProcessElement(concatElement, valueManager, isFunctionArgument);
+                case CodeElement codeElement: return ProcessElement(codeElement, valueManager);
+                case FunctionElement functionElement: return ProcessElement(functionElement, valueManager);
                 default: throw new Exception("Unknown element type: " + element.GetType().Name);
             }
         }
 
-        private static object ProcessInt(StringElement stringElement, bool isFunctionArgument)
+        private static object ProcessElement(StringElement stringElement, bool isFunctionArgument)
         {
             // Only spaces are trimmed for the quote test, so tabs or newlines around a quoted
             // literal leave it unquoted.
@@ -59,7 +59,7 @@ namespace SolbeTor
             return stringElement.Content;
         }
 
-        private object ProcessInt(ConcatElement concatElement, IValueManager valueManager, bool isFunctionArgument)
+        private object ProcessElement(ConcatElement concatElement, IValueManager valueManager, bool isFunctionArgument)
         {
             var sb = new StringBuilder();
 
@@ -73,7 +73,7 @@ namespace SolbeTor
             return sb.ToString();
         }
 
-        private static object ProcessInt(CodeElement codeElement, IValueManager valueManager)
+        private static object ProcessElement(CodeElement codeElement, IValueManager valueManager)
         {
             return valueManager.GetByPath(codeElement.Path);
         }
@@ -89,7 +89,7 @@ namespace SolbeTor
             }
         }
 
-        private object ProcessInt(FunctionElement functionElement, IValueManager valueManager)
+        private object ProcessElement(FunctionElement functionElement, IValueManager valueManager)
         {
             var arguments = functionElement.Arguments;
 
